@@ -1,0 +1,7 @@
+namespace TorreNex.Application.Sync;
+
+public sealed record InventoryStockDto(
+    Guid ProductId,
+    string Sku,
+    string Name,
+    decimal StockOnHand);
