@@ -107,9 +107,9 @@ public sealed class AnalyticsService : IAnalyticsService
 
         return new OwnerDashboardSnapshot(
             GeneratedAtUtc: DateTime.UtcNow,
-            TotalSalesAmount: totalSales,
-            TotalReceivables: totalReceivables,
-            StockValue: stockValue,
+            TotalSales: totalSales,
+            TotalCreditReceivables: totalReceivables,
+            CurrentStockValue: stockValue,
             MonthlyProfit: monthlyProfit,
             NetProfitLoss: netProfitLoss,
             CostOfGoodsSold: cogs,
@@ -331,8 +331,8 @@ public sealed class AnalyticsService : IAnalyticsService
         results.AddRange(groupedData.Select(x => new CategoryPerformanceItem(
                 CategoryName: x.CategoryName ?? _languageService.Translate("Uncategorized"),
                 Revenue: (decimal)x.RevenuePaisa / 100m,
-                QuantityOut: (decimal)x.QuantityMicroUnits / MicroUnit,
-                SharePercent: totalRevenuePaisa > 0 ? x.RevenuePaisa * 100m / totalRevenuePaisa : 0m)));
+                QuantitySold: (decimal)x.QuantityMicroUnits / MicroUnit,
+                RevenueSharePercent: totalRevenuePaisa > 0 ? x.RevenuePaisa * 100m / totalRevenuePaisa : 0m)));
 
         return results;
     }
@@ -359,10 +359,10 @@ public sealed class AnalyticsService : IAnalyticsService
 
         return new TaxSummaryDto(
             TaxableSales: taxableSales,
-            TaxCollected: taxCollected,
-            EffectiveTaxRatePercent: effectiveRate,
-            PeriodStart: startUtc.ToLocalTime().Date,
-            PeriodEnd: endUtc.ToLocalTime().Date);
+            VatCollected: taxCollected,
+            AverageVatRatePercent: effectiveRate,
+            FromDate: startUtc.ToLocalTime().Date,
+            ToDate: endUtc.ToLocalTime().Date);
     }
 
     private async Task AddSalesSheetAsync(XLWorkbook workbook, AppDbContext db, CancellationToken cancellationToken)

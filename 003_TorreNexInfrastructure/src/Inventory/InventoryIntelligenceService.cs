@@ -25,7 +25,7 @@ public sealed class InventoryIntelligenceService(
         var featureSnapshot = await featureGate.GetSnapshotAsync(cancellationToken);
         // Expiry alerts are built only when this key is present and true; a missing key counts as
         // off.
-        var expiryEnabled = featureSnapshot.TryGetValue(FeatureKey.Dashboard, out var enabled) && enabled;
+        var expiryEnabled = featureSnapshot.TryGetValue(FeatureKey.ExpiryDateTracking, out var enabled) && enabled;
 
         var categoriesById = await db.Categories.AsNoTracking()
             .ToDictionaryAsync(x => x.Id, x => x.Name, cancellationToken);
@@ -183,15 +183,15 @@ public sealed class InventoryIntelligenceService(
 
         return new InventoryIntelligenceSnapshot(
             GeneratedAtUtc: DateTime.UtcNow,
-            ActiveProductCount: products.Count,
+            TotalActiveProducts: products.Count,
             LowStockCount: lowStock.Count,
             OutOfStockCount: lowStock.Count(x => x.Severity == "Out of stock"),
             ExpiredBatchCount: expiryAlerts.Count(x => x.Severity == "Expired"),
-            NearExpiryBatchCount: expiryAlerts.Count(x => x.Severity != "Expired"),
-            SlowMovingProductCount: velocity.Count(x => x.MovementClass == "Slow"),
-            DeadStockProductCount: velocity.Count(x => x.MovementClass == "Dead"),
-            EstimatedReorderCost: recommendations.Sum(x => x.EstimatedCost),
-            LowStock: lowStock
+            ExpiryRiskCount: expiryAlerts.Count(x => x.Severity != "Expired"),
+            SlowMovingCount: velocity.Count(x => x.MovementClass == "Slow"),
+            DeadStockCount: velocity.Count(x => x.MovementClass == "Dead"),
+            SuggestedPurchaseValue: recommendations.Sum(x => x.EstimatedCost),
+            LowStockAlerts: lowStock
                 .OrderBy(x => x.Severity == "Out of stock" ? 0 : x.Severity == "Critical" ? 1 : 2)
                 .ThenByDescending(x => x.ShortageQuantity)
                 .Take(options.MaxRowsPerSection)
@@ -201,19 +201,19 @@ public sealed class InventoryIntelligenceService(
                 .ThenBy(x => x.ProductName)
                 .Take(options.MaxRowsPerSection)
                 .ToList(),
-            Velocity: velocity
+            FastMovingItems: velocity
                 .Where(x => x.MovementClass == "Fast")
                 .OrderByDescending(x => x.SoldQuantity)
                 .ThenBy(x => x.ProductName)
                 .Take(options.MaxRowsPerSection)
                 .ToList(),
-            SlowMoving: velocity
+            SlowMovingItems: velocity
                 .Where(x => x.MovementClass is "Slow" or "Dead")
                 .OrderByDescending(x => x.StockOnHand)
                 .ThenBy(x => x.ProductName)
                 .Take(options.MaxRowsPerSection)
                 .ToList(),
-            Suggestions: recommendations
+            PurchaseRecommendations: recommendations
                 .OrderByDescending(x => x.EstimatedCost)
                 .ThenBy(x => x.ProductName)
                 .Take(options.MaxRowsPerSection)

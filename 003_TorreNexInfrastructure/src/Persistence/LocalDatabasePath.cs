@@ -4,6 +4,8 @@ namespace TorreNex.Infrastructure.Persistence;
 
 public static class LocalDatabasePath
 {
+    public const string DefaultFileName = "torrenex.sqlite3";
+
     /// <summary>
     /// Creates the storage root if needed and returns the path even when no database exists there
     /// yet.

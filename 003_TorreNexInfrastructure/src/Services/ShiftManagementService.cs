@@ -133,6 +133,32 @@ public sealed partial class ShiftManagementService : IShiftManagementService
             .ToListAsync(cancellationToken);
     }
 
+    public async Task RecordCashSaleAsync(Guid shiftId, long amountPaisa, CancellationToken cancellationToken = default)
+    {
+        if (amountPaisa <= 0)
+        {
+            return;
+        }
+
+        await using var db = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
+        var shift = await db.PosShifts.FindAsync([shiftId], cancellationToken);
+        // A closed shift keeps the totals its Z-report was printed with.
+        if (shift is null || shift.Status != "Open")
+        {
+            return;
+        }
+
+        shift.TotalCashSalesPaisa += amountPaisa;
+        var cashboxShift = await db.CashboxShifts.FirstOrDefaultAsync(x => x.PosShiftId == shift.Id && x.ShiftStatus == "Open", cancellationToken);
+        if (cashboxShift is not null)
+        {
+            cashboxShift.CashInPaisa += amountPaisa;
+            cashboxShift.ExpectedClosingBalancePaisa = cashboxShift.OpeningBalancePaisa + cashboxShift.CashInPaisa - cashboxShift.CashOutPaisa;
+        }
+
+        await db.SaveChangesAsync(cancellationToken);
+    }
+
     public async Task RecordCashOutAsync(Guid userId, long amountPaisa, string reason, CancellationToken cancellationToken = default)
     {
         // Zero or negative amounts and users without an open cashbox are ignored silently; the

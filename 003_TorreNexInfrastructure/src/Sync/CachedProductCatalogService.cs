@@ -317,8 +317,9 @@ public sealed class CachedProductCatalogService : IProductCatalogService
         var (sql, parameters) = BuildGuidInClause(productIds, "productId");
         // The raw SQL filters deleted and inactive rows explicitly. Any global filters on the
         // entity would still be composed over it.
-        return await db.Products.AsNoTracking()
+        return await db.Products
             .FromSqlRaw($"SELECT * FROM Products WHERE IsDeleted = 0 AND IsActive = 1 AND Id IN ({sql})", parameters)
+            .AsNoTracking()
             .OrderBy(x => x.Name)
             .Select(x => new ProductProjection(
                 x.Id,
@@ -339,8 +340,9 @@ public sealed class CachedProductCatalogService : IProductCatalogService
             return [];
 
         var (sql, parameters) = BuildGuidInClause(productIds, "priceProductId");
-        return await db.ProductPrices.AsNoTracking()
+        return await db.ProductPrices
             .FromSqlRaw($"SELECT * FROM ProductPrices WHERE IsDeleted = 0 AND ProductId IN ({sql})", parameters)
+            .AsNoTracking()
             .ToListAsync(cancellationToken);
     }
 
@@ -353,8 +355,9 @@ public sealed class CachedProductCatalogService : IProductCatalogService
             return [];
 
         var (sql, parameters) = BuildGuidInClause(productIds, "stockProductId");
-        return await db.StockLedgerEntries.AsNoTracking()
+        return await db.StockLedgerEntries
             .FromSqlRaw($"SELECT * FROM StockLedgerEntries WHERE IsDeleted = 0 AND ProductId IN ({sql})", parameters)
+            .AsNoTracking()
             .GroupBy(x => x.ProductId)
             .Select(group => new ProductStockRow(group.Key, group.Sum(x => x.QuantityMicroUnits)))
             .ToListAsync(cancellationToken);

@@ -1,0 +1,8 @@
+using TorreNex.Domain.Common;
+
+namespace TorreNex.Domain.Parties;
+
+public class Supplier : AuditableEntity
+{
+    public string Name { get; set; } = string.Empty;
+}

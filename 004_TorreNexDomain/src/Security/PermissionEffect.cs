@@ -1,0 +1,7 @@
+namespace TorreNex.Domain.Security;
+
+public enum PermissionEffect
+{
+    Allow,
+    Deny
+}
