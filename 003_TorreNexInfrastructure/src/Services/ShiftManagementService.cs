@@ -41,7 +41,7 @@ public sealed partial class ShiftManagementService : IShiftManagementService
         };
 
         db.PosShifts.Add(shift);
-        // Shift.Id is read before SaveChanges, so it must already be set on construction; a
+        // Shift.Id is read before SaveChanges, so EF must generate it on Add; a
         // store-generated key would leave PosShiftId unset here. Both rows go out in one
         // SaveChanges.
         db.CashboxShifts.Add(new CashboxShift
