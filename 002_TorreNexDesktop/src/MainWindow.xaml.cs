@@ -3,7 +3,7 @@ using TorreNex.Desktop.ViewModels;
 
 namespace TorreNex.Desktop;
 
-public partial class MainWindow
+public partial class MainWindow : Window
 {
     /// <summary>
     /// Kept so the Loaded handler can start initialisation once the window is shown.

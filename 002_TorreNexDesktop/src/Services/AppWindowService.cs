@@ -18,7 +18,7 @@ public sealed class AppWindowService : IAppWindowService
 
     public void ShowLicenseActivation()
     {
-        var oldWindow = Application.Current.MainWindow;
+        var oldWindow = System.Windows.Application.Current.MainWindow;
 
         var window =
             _serviceProvider
@@ -27,7 +27,7 @@ public sealed class AppWindowService : IAppWindowService
         // MainWindow is switched before the old window closes, so the application never has the
         // closing window as its main window; with ShutdownMode.OnMainWindowClose, closing it first
         // would end the app.
-        Application.Current.MainWindow =
+        System.Windows.Application.Current.MainWindow =
             (Window)window;
 
         // The new window is shown before the old one closes, so at least one window stays open
@@ -41,13 +41,13 @@ public sealed class AppWindowService : IAppWindowService
 
     public void ShowMainWindow()
     {
-        var oldWindow = Application.Current.MainWindow;
+        var oldWindow = System.Windows.Application.Current.MainWindow;
 
         var window =
             _serviceProvider
                 .GetRequiredService<MainWindow>();
 
-        Application.Current.MainWindow =
+        System.Windows.Application.Current.MainWindow =
             (Window)window;
 
         window.Show();
@@ -59,14 +59,14 @@ public sealed class AppWindowService : IAppWindowService
 
     public void ShowSetupWizard()
     {
-        var oldWindow = Application.Current.MainWindow;
+        var oldWindow = System.Windows.Application.Current.MainWindow;
 
         var window =
             _serviceProvider
                 .GetRequiredService<
                     SetupWizardView>();
 
-        Application.Current.MainWindow =
+        System.Windows.Application.Current.MainWindow =
             (Window)window;
 
         window.Show();
@@ -83,9 +83,9 @@ public sealed class AppWindowService : IAppWindowService
                 .GetRequiredService<LoginView>();
 
         var oldWindow =
-            Application.Current.MainWindow;
+            System.Windows.Application.Current.MainWindow;
 
-        Application.Current.MainWindow =
+        System.Windows.Application.Current.MainWindow =
             (Window)window;
 
         window.Show();
@@ -110,11 +110,11 @@ public sealed class AppWindowService : IAppWindowService
         // ShowLoginView has just made the login window MainWindow, so this keeps it and closes
         // every other open window, including dialogs or views opened after login.
         var windowsToClose =
-            Application.Current.Windows
+            System.Windows.Application.Current.Windows
                 .OfType<Window>()
                 .Where(window =>
                     window !=
-                    Application.Current.MainWindow)
+                    System.Windows.Application.Current.MainWindow)
                 .ToList();
 
         foreach (var window in windowsToClose)
@@ -142,7 +142,7 @@ public sealed class AppWindowService : IAppWindowService
         ShowMainWindow();
 
         var windowsToClose =
-            Application.Current.Windows
+            System.Windows.Application.Current.Windows
                 .OfType<SetupWizardView>()
                 .ToList();
 
@@ -155,7 +155,7 @@ public sealed class AppWindowService : IAppWindowService
     private static void CloseActivationWindows()
     {
         var windows =
-            Application.Current.Windows
+            System.Windows.Application.Current.Windows
                 .OfType<LicenseActivationView>()
                 .ToList();
 

@@ -1,5 +1,3 @@
-using TorreNex.Application.Navigation;
-
 namespace TorreNex.Desktop.Services;
 
 public interface IWorkspaceNavigationService

@@ -468,7 +468,7 @@ public sealed class LanguageService : ILanguageService
         ["Statement PDF"] = "স্টেটমেন্ট PDF",
         ["From"] = "হতে",
         ["To"] = "পর্যন্ত",
-        ["BakiReminderSmsTemplate"] = "প্রিয় {Name}, আপনার বাকি ৳ {Balance}। অনুগ্রহ করে দ্রুত পরিশোধ করুন। TORRENEX - Lumora Systems।",
+        ["Dear {Name}, your due is ৳ {Balance}. Please pay it soon. TORRENEX - Lumora Systems."] = "প্রিয় {Name}, আপনার বাকি ৳ {Balance}। অনুগ্রহ করে দ্রুত পরিশোধ করুন। TORRENEX - Lumora Systems।",
         ["Owner name"] = "মালিকের নাম",
         ["Phone"] = "ফোন",
         ["Address"] = "ঠিকানা",
@@ -859,6 +859,16 @@ public sealed class LanguageService : ILanguageService
     /// "12,34,567.50" rather than "1,234,567.50".
     /// </summary>
     private static readonly System.Globalization.CultureInfo BdCulture = System.Globalization.CultureInfo.GetCultureInfo("en-IN");
+
+    public LanguageService()
+    {
+        _settingsPath = RuntimeSettingsFile.EnsureCreated();
+        // Starts in the language the last switch saved; a missing or unknown value keeps English.
+        if (Enum.TryParse<AppLanguage>((ReadSettings()["Localization"] as JsonObject)?["Language"]?.ToString(), out var savedLanguage))
+        {
+            CurrentLanguage = savedLanguage;
+        }
+    }
 
     public event EventHandler? LanguageChanged;
 

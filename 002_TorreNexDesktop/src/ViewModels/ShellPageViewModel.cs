@@ -198,8 +198,8 @@ public sealed partial class ShellPageViewModel : ObservableObject, IWorkspacePag
             // on failure.
             await using var db = await _dbFactory.CreateDbContextAsync(cancellationToken);
 
-            var snapshot = await _inventoryService.GetSnapshotAsync(cancellationToken);
-            LowStockCount = snapshot.LowStock.Count;
+            var snapshot = await _inventoryService.BuildSnapshotAsync(cancellationToken: cancellationToken);
+            LowStockCount = snapshot.LowStockCount;
 
             var utcNow = DateTime.UtcNow;
             // Midnight UTC starts the sales day, not local midnight, so "today" here runs [00:00,
@@ -209,26 +209,28 @@ public sealed partial class ShellPageViewModel : ObservableObject, IWorkspacePag
 
             // The sum is cast to long? so that an empty set yields null instead of throwing. The
             // null becomes 0 below.
-            var sumSales = await db.Sales.AsNoTracking()
-                .Where(s => s.CreatedAtUtc >= todayUtc && s.CreatedAtUtc < tomorrowUtc)
-                .SumAsync(s => (long?)s.TotalPaisa, cancellationToken);
+            var sumSales = await db.SalesInvoices.AsNoTracking()
+                .Where(s => s.InvoiceDateUtc >= todayUtc && s.InvoiceDateUtc < tomorrowUtc)
+                .SumAsync(s => (long?)s.NetAmountPaisa, cancellationToken);
 
             TodaySalesAmount = "৳ " + ((sumSales ?? 0) / 100m).ToString("N2", CultureInfo.InvariantCulture);
 
-            // Dues are the plain total of every "Credit" payment event, with no date window and no
-            // netting against later payments.
-            var sumDues = await db.PaymentEvents.AsNoTracking()
-                .Where(e => e.Kind == "Credit")
-                .SumAsync(e => (long?)e.AmountPaisa, cancellationToken);
+            // Dues are the customers' current balances, with no date window.
+            var sumDues = await db.Customers.AsNoTracking()
+                .SumAsync(c => (long?)c.CurrentBalancePaisa, cancellationToken);
 
             TotalDuesAmount = "৳ " + ((sumDues ?? 0) / 100m).ToString("N2", CultureInfo.InvariantCulture);
 
             // Net profit over the 30 days before today plus today: credits to 4000 minus debits to
-            // 5000 and 6000. Only one side of each account is summed, so reversing entries on the
-            // other side do not reduce these totals.
+            // 5000 and the expense accounts 6100-6500. Only one side of each account is summed, so
+            // reversing entries on the other side do not reduce these totals.
             long monthRev = await SumJournalAsync(db, todayUtc.AddDays(-30), tomorrowUtc, "4000", credit: true, cancellationToken);
             long monthCogs = await SumJournalAsync(db, todayUtc.AddDays(-30), tomorrowUtc, "5000", credit: false, cancellationToken);
-            long monthOpex = await SumJournalAsync(db, todayUtc.AddDays(-30), tomorrowUtc, "6000", credit: false, cancellationToken);
+            long monthOpex = 0;
+            foreach (var expenseCode in new[] { SystemAccountCodes.RentExpense, SystemAccountCodes.SalaryExpense, SystemAccountCodes.UtilitiesExpense, SystemAccountCodes.MarketingExpense, SystemAccountCodes.MiscExpense })
+            {
+                monthOpex += await SumJournalAsync(db, todayUtc.AddDays(-30), tomorrowUtc, expenseCode, credit: false, cancellationToken);
+            }
 
             // Worked example: 500000 revenue, 300000 COGS and 50000 opex in paisa give 150000
             // paisa, shown as "৳ 1,500.00". A loss shows as a negative number. This format uses
@@ -379,13 +381,13 @@ public sealed partial class ShellPageViewModel : ObservableObject, IWorkspacePag
         if (credit)
         {
             var v = await db.JournalLines.AsNoTracking()
-                .Where(l => l.Entry.OccurredAtUtc >= fromUtc && l.Entry.OccurredAtUtc < toUtc && l.Account.Code == code)
+                .Where(l => l.JournalEntry.EntryDateUtc >= fromUtc && l.JournalEntry.EntryDateUtc < toUtc && l.LedgerAccount.Code == code)
                 .SumAsync(l => (long?)l.CreditPaisa, cancellationToken);
             return v ?? 0;
         }
 
         var w = await db.JournalLines.AsNoTracking()
-            .Where(l => l.Entry.OccurredAtUtc >= fromUtc && l.Entry.OccurredAtUtc < toUtc && l.Account.Code == code)
+            .Where(l => l.JournalEntry.EntryDateUtc >= fromUtc && l.JournalEntry.EntryDateUtc < toUtc && l.LedgerAccount.Code == code)
             .SumAsync(l => (long?)l.DebitPaisa, cancellationToken);
         return w ?? 0;
     }

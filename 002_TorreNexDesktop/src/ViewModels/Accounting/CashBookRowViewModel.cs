@@ -9,4 +9,5 @@ public sealed record CashBookRowViewModel(
     string Description,
     string Account,
     decimal Inflow,
-    decimal Outflow);
+    decimal Outflow,
+    string Direction);

@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using Microsoft.EntityFrameworkCore;
 using TorreNex.Application.Abstractions;
 using TorreNex.Application.Accounting;
 using TorreNex.Application.Localization;
@@ -218,6 +219,33 @@ public sealed partial class ExpenseTrackerViewModel : ObservableObject, IWorkspa
 
     [RelayCommand]
     private async Task RefreshAsync() => await LoadRecentExpensesAsync();
+
+    private async Task LoadRecentExpensesAsync(CancellationToken cancellationToken = default)
+    {
+        // RecordExpenseAsync posts each expense as one entry whose debit line is the expense
+        // account and whose narration names the payment method.
+        var expenses = await (
+                from entry in _db.JournalEntries.AsNoTracking()
+                join line in _db.JournalLines.AsNoTracking() on entry.Id equals line.JournalEntryId
+                join account in _db.LedgerAccounts.AsNoTracking() on line.LedgerAccountId equals account.Id
+                where entry.SourceDocumentType == "OperationalExpense" && line.DebitPaisa > 0
+                orderby entry.EntryDateUtc descending
+                select new { entry.EntryDateUtc, account.Name, entry.Narration, line.DebitPaisa })
+            .Take(50)
+            .ToListAsync(cancellationToken);
+
+        RecentExpenses.Clear();
+        foreach (var expense in expenses)
+        {
+            var notes = expense.Narration ?? "";
+            RecentExpenses.Add(new RecentExpenseRowViewModel(
+                expense.EntryDateUtc.ToLocalTime(),
+                expense.Name,
+                ExtractPaymentMethod(notes),
+                expense.DebitPaisa / 100m,
+                notes));
+        }
+    }
 
     private static string ExtractPaymentMethod(string notes)
     {

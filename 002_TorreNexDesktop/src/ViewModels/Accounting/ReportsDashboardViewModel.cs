@@ -14,7 +14,6 @@ using TorreNex.Domain.Accounting;
 using TorreNex.Domain.Commercial;
 using TorreNex.Domain.Inventory;
 using TorreNex.Infrastructure.Persistence;
-using TorreNex.Desktop.Contracts;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using LiveChartsCore;
@@ -375,8 +374,8 @@ public sealed partial class ReportsDashboardViewModel : ObservableObject, IWorks
         // runs in the database, and only the listed columns are fetched.
         var rows = await _db.JournalLines.AsNoTracking()
             .Join(_db.LedgerAccounts.AsNoTracking(), line => line.LedgerAccountId, account => account.Id, (line, account) => new { line, account })
-            .Where(x => x.line.EntryDateUtc >= startUtc && x.line.EntryDateUtc < endUtc)
-            .Select(x => new { x.line.EntryDateUtc, x.line.VoucherNo, x.line.Narration, x.account.Code, x.account.Name, x.account.AccountType, x.line.DebitPaisa, x.line.CreditPaisa })
+            .Where(x => x.line.JournalEntry.EntryDateUtc >= startUtc && x.line.JournalEntry.EntryDateUtc < endUtc)
+            .Select(x => new { x.line.JournalEntry.EntryDateUtc, x.line.JournalEntry.VoucherNo, x.line.JournalEntry.Narration, x.account.Code, x.account.Name, x.account.AccountType, x.line.DebitPaisa, x.line.CreditPaisa })
             .ToListAsync(cancellationToken);
 
         // The projection into the record happens after ToListAsync, in memory. A null narration
@@ -497,8 +496,8 @@ public sealed partial class ReportsDashboardViewModel : ObservableObject, IWorks
         var startUtc = DateTime.UtcNow.AddDays(-30);
         var rows = await _db.JournalLines.AsNoTracking()
             .Join(_db.LedgerAccounts.AsNoTracking(), line => line.LedgerAccountId, account => account.Id, (line, account) => new { line, account })
-            .Where(x => new[] { "1000", "1010", "1020" }.Contains(x.account.Code) && x.line.EntryDateUtc >= startUtc)
-            .Select(x => new { x.line.EntryDateUtc, x.line.VoucherNo, x.line.Narration, AccountName = x.account.Name, x.line.DebitPaisa, x.line.CreditPaisa })
+            .Where(x => new[] { "1000", "1010", "1020" }.Contains(x.account.Code) && x.line.JournalEntry.EntryDateUtc >= startUtc)
+            .Select(x => new { x.line.JournalEntry.EntryDateUtc, x.line.JournalEntry.VoucherNo, x.line.JournalEntry.Narration, AccountName = x.account.Name, x.line.DebitPaisa, x.line.CreditPaisa })
             .ToListAsync(cancellationToken);
 
         foreach (var row in rows.OrderBy(x => x.EntryDateUtc))

@@ -402,7 +402,7 @@ public sealed partial class CustomerAccountsViewModel : ObservableObject, IWorks
             IsBusy = true;
             // The translated template may contain {Name} and {Balance}. Any other placeholders are
             // left as written. The balance is formatted with N2.
-            var message = _languageService.Translate("BakiReminderSmsTemplate")
+            var message = _languageService.Translate("Dear {Name}, your due is ৳ {Balance}. Please pay it soon. TORRENEX - Lumora Systems.")
                 .Replace("{Name}", SelectedCustomer.Name)
                 .Replace("{Balance}", SelectedCustomer.CurrentBalance.ToString("N2"));
             await _smsService.SendAsync(new SmsMessage(

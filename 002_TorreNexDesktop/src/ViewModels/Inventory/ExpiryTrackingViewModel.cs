@@ -91,7 +91,7 @@ public sealed partial class ExpiryTrackingViewModel : ObservableObject, IWorkspa
 
         try
         {
-            var enabled = await _featureGate.IsEnabledAsync(FeatureKey.ExpiryTracking, cancellationToken);
+            var enabled = await _featureGate.IsEnabledAsync(FeatureKey.ExpiryDateTracking, cancellationToken);
             // When the feature is off, earlier results are cleared so that stale rows and counts
             // do not stay on screen.
             if (!enabled)

@@ -368,10 +368,10 @@ public sealed partial class InventoryDashboardViewModel : ObservableObject, IWor
             var document = new BarcodeStickerDocument(
                 _languageService.Translate("Company Name"),
                 [
-                    new BarcodeStickerItemDocument(product.Name, product.Sku, barcodeValue, priceMinor / 100m)
+                    new BarcodeStickerItemDocument(product.Sku, product.Name, barcodeValue, priceMinor / 100m, Copies: 1)
                 ],
                 Columns: 3,
-                RowsPerPage: 8);
+                Rows: 8);
 
             var result = await _printingService.GenerateBarcodeStickerSheetAsync(document);
             _printPreviewService.PreviewDocument(result);
@@ -403,6 +403,7 @@ public sealed partial class InventoryDashboardViewModel : ObservableObject, IWor
         EditProductCommand.NotifyCanExecuteChanged();
         ReceiveStockCommand.NotifyCanExecuteChanged();
         DeleteSelectedProductCommand.NotifyCanExecuteChanged();
+        PrintBarcodeCommand.NotifyCanExecuteChanged();
     }
 
     /// <summary>
@@ -579,11 +580,11 @@ public sealed partial class InventoryDashboardViewModel : ObservableObject, IWor
             .Where(x => x.Value)
             .Select(x => x.Key switch
             {
-                FeatureKey.Expiry => _languageService.Translate("Expiry"),
-                FeatureKey.SerialNoTracking => _languageService.Translate("Serial/Warranty"),
-                FeatureKey.MultiGodown => _languageService.Translate("Godowns"),
-                FeatureKey.FractionalQty => _languageService.Translate("Fractional Qty"),
-                FeatureKey.B2B => _languageService.Translate("B2B"),
+                FeatureKey.ExpiryDateTracking => _languageService.Translate("Expiry"),
+                FeatureKey.SerialWarrantyTracking => _languageService.Translate("Serial/Warranty"),
+                FeatureKey.MultipleGodowns => _languageService.Translate("Godowns"),
+                FeatureKey.FractionalQuantities => _languageService.Translate("Fractional Qty"),
+                FeatureKey.B2BWholesaleBilling => _languageService.Translate("B2B"),
                 _ => x.Key.ToString()
             })
             .ToList();
@@ -627,6 +628,15 @@ public sealed partial class InventoryDashboardViewModel : ObservableObject, IWor
     private bool EnsurePermission(string permissionKey, string messageKey)
     {
         if (_currentUserService.HasPermission(permissionKey))
+            return true;
+
+        StatusMessage = _languageService.Translate(messageKey);
+        return false;
+    }
+
+    private bool EnsureAnyPermission(IEnumerable<string> permissionKeys, string messageKey)
+    {
+        if (permissionKeys.Any(_currentUserService.HasPermission))
             return true;
 
         StatusMessage = _languageService.Translate(messageKey);

@@ -180,9 +180,9 @@ public sealed partial class ProductEditorViewModel : ObservableObject, IWorkspac
         }
 
         await _db.SaveChangesAsync();
-        // Marking the cache dirty is awaited only after the save succeeds. If SaveChangesAsync
-        // throws, the cache is left untouched.
-        await _productCatalog.MarkCacheDirtyAsync();
+        // The cache is invalidated only after the save succeeds. If SaveChangesAsync throws, the
+        // cache is left untouched.
+        _productCatalog.Invalidate();
 
         StatusMessage = _editingProductId is null
             ? Tr.Get("Product saved. Feature-enabled attributes were kept separate from the standard product columns.")

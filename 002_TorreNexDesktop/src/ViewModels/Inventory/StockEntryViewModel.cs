@@ -406,8 +406,8 @@ public sealed partial class StockEntryViewModel : ObservableObject, IWorkspacePa
         var snapshot = await _featureGate.GetSnapshotAsync(cancellationToken);
         IsMultipleGodownsEnabled = snapshot.TryGetValue(FeatureKey.MultipleGodowns, out var hasGodowns) && hasGodowns;
         IsFractionalQuantitiesEnabled = snapshot.TryGetValue(FeatureKey.FractionalQuantities, out var hasFractions) && hasFractions;
-        IsExpiryDateTrackingEnabled = snapshot.TryGetValue(FeatureKey.BatchExpiryDate, out var hasExpiry) && hasExpiry;
-        IsSerialWarrantyTrackingEnabled = snapshot.TryGetValue(FeatureKey.SerialWarranty, out var hasSerial) && hasSerial;
+        IsExpiryDateTrackingEnabled = snapshot.TryGetValue(FeatureKey.ExpiryDateTracking, out var hasExpiry) && hasExpiry;
+        IsSerialWarrantyTrackingEnabled = snapshot.TryGetValue(FeatureKey.SerialWarrantyTracking, out var hasSerial) && hasSerial;
     }
 
     private async Task LoadProductsAsync(CancellationToken cancellationToken)

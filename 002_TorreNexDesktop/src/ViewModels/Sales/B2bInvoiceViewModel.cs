@@ -163,7 +163,7 @@ public sealed partial class B2bInvoiceViewModel : ObservableObject, IWorkspacePa
             return;
         }
         var snapshot = await _featureGate.GetSnapshotAsync(cancellationToken);
-        IsB2BEnabled = snapshot.TryGetValue(FeatureKey.B2bInvoice, out var enabled) && enabled;
+        IsB2BEnabled = snapshot.TryGetValue(FeatureKey.B2BWholesaleBilling, out var enabled) && enabled;
         IsFractionalQuantitiesEnabled = snapshot.TryGetValue(FeatureKey.FractionalQuantities, out var fractional) && fractional;
 
         if (!IsB2BEnabled)

@@ -1,8 +1,6 @@
 using TorreNex.Application.Abstractions;
 using TorreNex.Application.Printing;
 using TorreNex.Application.Sync;
-using TorreNex.Domain.Configuration;
-using TorreNex.Domain.Commercial;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.EntityFrameworkCore;
@@ -46,11 +44,11 @@ public sealed partial class PosCheckoutViewModel : ObservableObject, IWorkspaceP
             // prints as 1525.50.
             var zDoc = new ShiftZReportDocument(
                 BusinessName: profile?.BusinessName ?? "TORRENEX",
-                BusinessAddress: profile?.Address,
+                Address: profile?.Address,
                 CashierName: closedShift.CashierName,
                 OpenedAt: closedShift.OpenedAt.ToLocalTime(),
                 ClosedAt: (closedShift.ClosedAt ?? DateTime.Now).ToLocalTime(),
-                OpeningCashBalance: (decimal)closedShift.OpeningCashBalancePaisa / 100m,
+                OpeningCash: (decimal)closedShift.OpeningCashBalancePaisa / 100m,
                 TotalCashSales: (decimal)closedShift.TotalCashSalesPaisa / 100m,
                 TotalCashRefunds: (decimal)closedShift.TotalCashRefundsPaisa / 100m,
                 ExpectedClosingBalance: (decimal)closedShift.ExpectedClosingBalancePaisa / 100m,
@@ -398,18 +396,18 @@ public sealed partial class PosCheckoutViewModel : ObservableObject, IWorkspaceP
 
             // Record the sale.
             var saleResult = await _salesSyncService.PostPosSaleAsync(new SaleSyncRequestDto(
-                InvoiceNo: null,
-                Channel: "POS",
-                SaleAtUtc: DateTime.UtcNow,
+                RequestedInvoiceNo: null,
+                InvoiceType: "POS",
+                InvoiceDateUtc: DateTime.UtcNow,
                 CustomerId: SelectedCustomer?.Id,
                 PaymentMethod: paymentMethod,
-                Subtotal: Subtotal,
-                DiscountAmount: DiscountAmount,
-                TaxAmount: TaxAmount,
-                TotalAmount: TotalDue,
-                PaidAmount: paidAmount,
+                GrossAmount: Subtotal,
+                Discount: DiscountAmount,
+                Tax: TaxAmount,
+                NetAmount: TotalDue,
+                AmountReceived: paidAmount,
                 ChangeDue: changeDue,
-                CreatedBy: Environment.MachineName,
+                TerminalName: Environment.MachineName,
                 Lines: CartLines.Select(line => new SaleLineSyncDto(
                     line.ProductId,
                     line.Sku,
@@ -421,7 +419,7 @@ public sealed partial class PosCheckoutViewModel : ObservableObject, IWorkspaceP
                     line.LineTotal,
                     line.BatchId)).ToList(),
                 Payments: payments,
-                LoyaltyRedeemedPoints: GetRedeemedPoints()));
+                RedeemedPoints: GetRedeemedPoints()));
 
             // A rejected sale goes to the catch block, so the cash drawer is not touched, nothing
             // prints and the cart stays intact for another attempt.
@@ -669,7 +667,7 @@ public sealed partial class PosCheckoutViewModel : ObservableObject, IWorkspaceP
             product.WholesalePrice,
             product.DistributorPrice,
             product.StockOnHand,
-            false);
+            product.IsBatchTracked);
     }
 
     private void BuildPaymentMethods()

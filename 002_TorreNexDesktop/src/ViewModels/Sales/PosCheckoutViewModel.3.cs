@@ -160,45 +160,6 @@ public sealed partial class PosCheckoutViewModel : ObservableObject, IWorkspaceP
         return await ValidateCartStockAsync();
     }
 
-    private async Task<string?> ValidateCartStockAsync()
-    {
-        if (CartLines.Count > 0)
-        {
-            var catalogValidationError = await ValidateCartStockFromCatalogAsync();
-            if (catalogValidationError is not null)
-            {
-                return catalogValidationError;
-            }
-        }
-
-        var productIds = CartLines.Select(x => x.ProductId).Distinct().ToArray();
-        var availableStock = await _db.InventoryLedger
-            .Where(x => productIds.Contains(x.ProductId))
-            .GroupBy(x => x.ProductId)
-            .Select(x => new
-            {
-                ProductId = x.Key,
-                OnHandMicroUnits = x.Sum(item => item.QuantityMicroUnits)
-            })
-            .ToDictionaryAsync(x => x.ProductId, x => x.OnHandMicroUnits / (decimal)MicroUnit);
-
-        foreach (var cartGroup in CartLines.GroupBy(x => x.ProductId))
-        {
-            // A product with no ledger rows reads as 0 on hand, so any positive request for it
-            // fails.
-            var onHand = availableStock.GetValueOrDefault(cartGroup.Key);
-            // Lines for the same product are summed, so splitting one product across several lines
-            // cannot pass the check line by line.
-            var requestedQuantity = cartGroup.Sum(x => x.Quantity);
-            if (onHand < requestedQuantity)
-            {
-                return string.Format(Translate("{0} has insufficient stock."), cartGroup.First().Name);
-            }
-        }
-
-        return null;
-    }
-
     private async Task<string?> ValidateCartStockFromCatalogAsync()
     {
         var productIds = CartLines.Select(x => x.ProductId).Distinct().ToList();
@@ -254,22 +215,22 @@ public sealed partial class PosCheckoutViewModel : ObservableObject, IWorkspaceP
             BusinessName: businessProfile?.BusinessName ?? "TORRENEX",
             Address: businessProfile?.Address,
             InvoiceNo: invoiceNo,
-            SoldAt: DateTime.Now,
+            InvoiceDate: DateTime.Now,
             Lines: CartLines.Select(x => new ReceiptLineDocument(x.Sku, x.Name, x.Quantity, x.UnitPrice, x.LineTotal)).ToList(),
             Subtotal: Subtotal,
             Discount: DiscountAmount,
             Tax: TaxAmount,
             Total: TotalDue,
-            PaidAmount: paidAmount,
+            Paid: paidAmount,
             ChangeDue: CalculateReceiptChangeDue(paidAmount),
-            PaymentSummary: BuildPaymentSummary(receiptPayments),
+            PaymentMethod: BuildPaymentSummary(receiptPayments),
             BusinessPhone: businessProfile?.Phone,
             CustomerName: SelectedCustomer?.Id is null ? Translate("Walk-in customer") : SelectedCustomer.DisplayName,
             CustomerPhone: SelectedCustomer?.Phone,
             CashierName: _userService.DisplayName ?? Translate("Cashier"),
-            BranchName: Environment.MachineName,
+            TerminalName: Environment.MachineName,
             Payments: receiptPayments,
-            ThankYouMessage: Translate("Thank you"));
+            FooterNote: Translate("Thank you"));
     }
 
     private IReadOnlyList<PaymentSyncDto> BuildSalePayments()
@@ -366,33 +327,6 @@ public sealed partial class PosCheckoutViewModel : ObservableObject, IWorkspaceP
         // With zero or one payment, the summary shows that payment's method, then the selected
         // method, then "Cash". More than one payment shows "Split payment".
         return payments.Count <= 1 ? payments.FirstOrDefault()?.Method ?? SelectedPaymentMethod?.DisplayName ?? Translate("Cash") : Translate("Split payment");
-    }
-
-    private async Task<long> GetAverageCostPaisaAsync(Guid productId)
-    {
-        var ledgerValue = await _db.InventoryLedger
-            .Where(x => x.ProductId == productId)
-            .Select(x => (long?)x.StockValuePaisa)
-            .SumAsync() ?? 0L;
-        var onHandMicroUnits = await _db.InventoryLedger
-            .Where(x => x.ProductId == productId)
-            .Select(x => (long?)x.QuantityMicroUnits)
-            .SumAsync() ?? 0L;
-
-        // With no positive stock on hand the ratio is meaningless, so the product's own prices are
-        // used instead. The order is last purchase price if positive, then purchase price, then
-        // cost price, then 0.
-        if (onHandMicroUnits <= 0)
-        {
-            var product = await _db.Products.FirstOrDefaultAsync(x => x.Id == productId);
-            return product?.LastPurchasePricePaisa > 0
-                ? product.LastPurchasePricePaisa
-                : product?.PurchasePricePaisa ?? product?.CostPricePaisa ?? 0L;
-        }
-
-        // Average cost is the ledger value divided by on-hand quantity in whole units. Example:
-        // 15000 paisa over 3 units gives 5000 paisa per unit, rounded away from zero.
-        return decimal.ToInt64(decimal.Round(ledgerValue / (onHandMicroUnits / (decimal)MicroUnit), 0, MidpointRounding.AwayFromZero));
     }
 
     private static decimal? GetTierPrice(

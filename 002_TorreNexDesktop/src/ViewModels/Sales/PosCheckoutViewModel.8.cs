@@ -80,7 +80,6 @@ public class AppliedPaymentViewModel(string method, string methodName, decimal a
     public string Reference { get; set; } = "";
 }
 
-public record LocalizedOption(string Key, string Display);
 public sealed record PriceTierLookupViewModel(Guid Id, string Name)
 {
     public override string ToString() => Name;

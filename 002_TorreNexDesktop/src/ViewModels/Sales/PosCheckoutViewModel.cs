@@ -3,20 +3,14 @@ using System.Linq.Expressions;
 using System.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using TorreNex.Domain.Identity.Entities;
-using TorreNex.Application.Models;
 using TorreNex.Application.Abstractions;
 using TorreNex.Application.Customers;
 using TorreNex.Application.Printing;
 using TorreNex.Application.Sync;
 using TorreNex.Application.Localization;
 using TorreNex.Desktop.Services;
-using TorreNex.Domain.Accounting.Entities;
-using TorreNex.Domain.Catalog.Entities;
-using TorreNex.Domain.Catalog.ValueObjects;
 using TorreNex.Domain.Commercial;
 using TorreNex.Domain.Configuration;
-using TorreNex.Domain.Customers.Entities;
 using TorreNex.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
 
@@ -370,8 +364,8 @@ public sealed partial class PosCheckoutViewModel :
         var featureStates = await _featureGate.GetSnapshotAsync(cancellationToken);
         // A feature missing from the snapshot counts as disabled; only an explicit true enables
         // it.
-        IsMobileBankingEnabled = featureStates.TryGetValue(FeatureKey.MobileBankingPos, out var mobileBankingEnabled) && mobileBankingEnabled;
-        IsB2BWholesaleEnabled = featureStates.TryGetValue(FeatureKey.B2BLiteBasic, out var b2bEnabled) && b2bEnabled;
+        IsMobileBankingEnabled = featureStates.TryGetValue(FeatureKey.MobileBankingPayments, out var mobileBankingEnabled) && mobileBankingEnabled;
+        IsB2BWholesaleEnabled = featureStates.TryGetValue(FeatureKey.B2BWholesaleBilling, out var b2bEnabled) && b2bEnabled;
         IsFractionalQuantitiesEnabled = featureStates.TryGetValue(FeatureKey.FractionalQuantities, out var fractionalEnabled) && fractionalEnabled;
         _isThermalPrintingEnabled = featureStates.TryGetValue(FeatureKey.ThermalPrinting, out var thermalPrintingEnabled) && thermalPrintingEnabled;
         
@@ -486,4 +480,32 @@ public sealed partial class PosCheckoutViewModel :
     /// </summary>
     [RelayCommand]
     private void ClearSearch() => ProductSearchText = string.Empty;
+
+    /// <summary>
+    /// Weights each stock movement's unit cost by its signed quantity, so outgoing movements reduce
+    /// both the total quantity and the total cost.
+    /// </summary>
+    private async Task<long> GetAverageUnitCostPaisaAsync(Guid productId)
+    {
+        var totals = await _db.StockLedgerEntries
+            .AsNoTracking()
+            .Where(x => x.ProductId == productId)
+            .GroupBy(x => x.ProductId)
+            .Select(group => new
+            {
+                Quantity = group.Sum(x => x.QuantityMicroUnits),
+                WeightedCost = group.Sum(x => x.QuantityMicroUnits * x.UnitCostPaisa)
+            })
+            .FirstOrDefaultAsync();
+        // No ledger rows, or movements that net to zero, return 0 rather than dividing by zero.
+        if (totals is null || totals.Quantity == 0)
+            return 0;
+        // Micro-units cancel out, leaving paisa per unit, and integer division truncates toward
+        // zero. For example, 3,000,000 micro-units at 100 paisa plus 1,000,000 at 120 gives
+        // 420,000,000 / 4,000,000 = 105 paisa.
+        return totals.WeightedCost / totals.Quantity;
+    }
+
+    private sealed record ProductProjection(Guid Id, string Sku, string? PrimaryBarcode, string Name, Guid BaseUnitId, string DynamicAttributesJson);
+    private record ParkedOrderLineDto(Guid ProductId, string Sku, string Name, string UnitSymbol, decimal UnitPrice, decimal Quantity, Guid? BatchId, string? BatchNo);
 }

@@ -529,22 +529,10 @@ public sealed partial class DatabaseManagerViewModel : ObservableObject, IWorksp
 
                     dict["LanSync"] = lanDict;
                 }
-                else if (prop.Value.ValueKind == System.Text.Json.JsonValueKind.Object)
-                {
-                    var d = new Dictionary<string, string>();
-                    foreach (var sub in prop.Value.EnumerateObject())
-                    {
-                        // Nested sections are flattened to string values; GetString throws for
-                        // numbers or booleans, and the outer catch reports that as a failed save.
-                        d[sub.Name] = sub.Value.GetString() ?? "";
-                    }
-                    dict[prop.Name] = d;
-                }
                 else
                 {
-                    // Top-level values that are not objects are kept as their text form, so a
-                    // number or boolean becomes a JSON string.
-                    dict[prop.Name] = prop.Value.ToString();
+                    // Other sections are written back as the JSON they were read as.
+                    dict[prop.Name] = prop.Value;
                 }
             }
 
@@ -631,9 +619,8 @@ public sealed partial class DatabaseManagerViewModel : ObservableObject, IWorksp
                 }
                 else
                 {
-                    // Sections other than Backup are re-serialized from their raw text, so objects
-                    // and numbers are written back as JSON strings rather than nested JSON.
-                    dict[prop.Name] = prop.Value.ToString();
+                    // Sections other than Backup are written back as the JSON they were read as.
+                    dict[prop.Name] = prop.Value;
                 }
             }
 

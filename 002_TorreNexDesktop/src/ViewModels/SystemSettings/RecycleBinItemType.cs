@@ -1,10 +1,5 @@
 using TorreNex.Application.Abstractions;
-using TorreNex.Application.Catalog;
-using TorreNex.Application.Common;
 using TorreNex.Application.Customers;
-using TorreNex.Application.Errors;
-using TorreNex.Domain.Catalog;
-using TorreNex.Domain.Customers;
 
 namespace TorreNex.Desktop.ViewModels.SystemSettings;
 

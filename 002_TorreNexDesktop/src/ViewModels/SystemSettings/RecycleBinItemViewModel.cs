@@ -2,7 +2,6 @@ using TorreNex.Desktop.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.EntityFrameworkCore;
-using TorreNex.Application.Services;
 
 namespace TorreNex.Desktop.ViewModels.SystemSettings;
 
