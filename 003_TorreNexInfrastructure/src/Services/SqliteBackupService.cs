@@ -111,7 +111,12 @@ public sealed class SqliteBackupService : IDatabaseBackupService
     {
         _logger.LogInformation("Initiating database restore from: {Path}", sourceZipPath);
 
-        var liveDbPath = LocalDatabasePath.GetDefaultDatabasePath(DbFileName);
+        // The file the program actually opened (Database:FileName), not the default name.
+        string liveDbPath;
+        await using (var pathDb = await _dbContextFactory.CreateDbContextAsync(cancellationToken))
+        {
+            liveDbPath = pathDb.Database.GetDbConnection().DataSource;
+        }
         var tempExtractDir = Path.Combine(Path.GetTempPath(), $"TorreNex_restore_{Guid.NewGuid():N}");
         var emergencyBackupDir = TorreNex.Application.Storage.AppStoragePaths.GetPath("EmergencyBackups");
 
