@@ -85,8 +85,7 @@ public sealed class AdministrationTests
     public async Task A_Standard_licence_turns_the_restricted_features_off_and_without_a_licence_every_check_is_off()
     {
         FeatureKey[] restricted = [FeatureKey.Accounting, FeatureKey.Delivery, FeatureKey.Ecommerce, FeatureKey.Manufacturing];
-        var standard = LicenseVerificationResult.Valid(new LicenseInfo("L-1", "Rahim Store", "Standard", "BD-TEST", DateTime.UtcNow, null));
-        await using (var app = await TestApp.StartAsync(configure: services => services.AddSingleton<ILicenseVerificationService>(new FixedLicense(standard))))
+        await using (var app = await TestApp.StartAsync(configure: services => services.AddSingleton<ILicenseVerificationService>(new FixedLicense("Standard"))))
         {
             await EnableEveryFeatureAsync(app);
             var gate = app.Get<IFeatureGate>();
@@ -124,16 +123,5 @@ public sealed class AdministrationTests
         db.FeatureFlags.AddRange(Enum.GetValues<FeatureKey>().Except(storedKeys).Select(key => new FeatureFlag { Key = key, OptionsJson = "{}" }));
         await db.SaveChangesAsync();
         await db.FeatureFlags.ExecuteUpdateAsync(x => x.SetProperty(flag => flag.IsEnabled, true));
-    }
-
-    private sealed class FixedLicense(LicenseVerificationResult result) : ILicenseVerificationService
-    {
-        public string GetHardwareId() => "BD-TEST";
-
-        public Task<LicenseVerificationResult> VerifyInstalledLicenseAsync(CancellationToken cancellationToken = default) => Task.FromResult(result);
-
-        public Task<LicenseVerificationResult> VerifyLicenseKeyAsync(string licenseKey, CancellationToken cancellationToken = default) => Task.FromResult(result);
-
-        public Task<LicenseVerificationResult> InstallLicenseAsync(string licenseKey, CancellationToken cancellationToken = default) => Task.FromResult(result);
     }
 }

@@ -83,18 +83,4 @@ public sealed class WorkspaceAccessTests
         currentUser.SetCurrentUser(Guid.NewGuid(), roleName, [roleName], permissions);
         return currentUser;
     }
-
-    private sealed class FixedLicense(string edition) : ILicenseVerificationService
-    {
-        private readonly LicenseVerificationResult _result =
-            LicenseVerificationResult.Valid(new LicenseInfo("TEST-LICENSE", "Test Shop", edition, "TEST-HARDWARE", DateTime.UtcNow, null));
-
-        public string GetHardwareId() => "TEST-HARDWARE";
-
-        public Task<LicenseVerificationResult> VerifyInstalledLicenseAsync(CancellationToken cancellationToken = default) => Task.FromResult(_result);
-
-        public Task<LicenseVerificationResult> VerifyLicenseKeyAsync(string licenseKey, CancellationToken cancellationToken = default) => Task.FromResult(_result);
-
-        public Task<LicenseVerificationResult> InstallLicenseAsync(string licenseKey, CancellationToken cancellationToken = default) => Task.FromResult(_result);
-    }
 }
