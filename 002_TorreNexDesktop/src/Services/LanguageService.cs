@@ -249,6 +249,7 @@ public sealed class LanguageService : ILanguageService
         ["Serial number"] = "সিরিয়াল নম্বর",
         ["Warranty start"] = "ওয়ারেন্টি শুরু",
         ["Warranty end"] = "ওয়ারেন্টি শেষ",
+        ["Price"] = "মূল্য",
 
         ["Standard Fields"] = "সাধারণ তথ্যসমূহ",
         ["Barcode"] = "বারকোড",

@@ -212,6 +212,7 @@ public sealed partial class MainViewModel : ObservableObject
     }
 
     public string RestartToUpdateLabel => Tr.Get("Restart to Update");
+    public string CheckForUpdatesLabel => Tr.Get("Check for Update");
     public string DataBackupLabel => Tr.Get("Data Backup");
     public string DataBackupToolTip => Tr.Get("Choose backup location");
     public string AdminLabel => Tr.Get("Admin");

@@ -155,6 +155,18 @@ public sealed partial class ShellPageViewModel : ObservableObject, IWorkspacePag
 
     public string CloseLabel => Localization.Tr.Get("Close");
 
+    public string HelpShortcutLabel => Localization.Tr.Get("F1 - Help");
+
+    public string AddProductShortcutLabel => Localization.Tr.Get("F2 - Add Product");
+
+    public string CompleteSaleShortcutLabel => Localization.Tr.Get("F5 - Complete Sale");
+
+    public string ClearCartShortcutLabel => Localization.Tr.Get("F8 - Clear Cart");
+
+    public string SearchShortcutLabel => Localization.Tr.Get("Ctrl + S - Search");
+
+    public string CloseShortcutLabel => Localization.Tr.Get("Esc - Close/Cancel");
+
     public void RefreshTranslations()
     {
         // An empty property name tells WPF bindings that every property changed, so all the

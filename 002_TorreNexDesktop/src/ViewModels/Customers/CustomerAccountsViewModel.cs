@@ -41,6 +41,11 @@ public sealed partial class CustomerAccountsViewModel : ObservableObject, IWorks
     [ObservableProperty] private bool isBusy;
     [ObservableProperty] private string statusMessage = "";
     [ObservableProperty] private string errorMessage = "";
+    [ObservableProperty] private string newCustomerName = "";
+    [ObservableProperty] private string newCustomerPhone = "";
+    [ObservableProperty] private string newCustomerEmail = "";
+    [ObservableProperty] private string newCustomerAddress = "";
+    [ObservableProperty] private string newCustomerCreditLimitText = "0";
 
     public CustomerAccountsViewModel(
         ICustomerAccountService customerAccountService,
@@ -208,6 +213,57 @@ public sealed partial class CustomerAccountsViewModel : ObservableObject, IWorks
             await _customerAccountService.UpdateCreditLimitAsync(SelectedCustomer.Id, limit);
             StatusMessage = _languageService.Translate("Credit limit updated.");
             await LoadCustomersAsync();
+        }
+        catch (Exception ex)
+        {
+            ErrorMessage = ex.Message;
+        }
+        finally
+        {
+            IsBusy = false;
+        }
+    }
+
+    [RelayCommand]
+    private async Task CreateCustomerAsync()
+    {
+        ErrorMessage = "";
+        StatusMessage = "";
+        if (!EnsureCanManageCustomers())
+        {
+            return;
+        }
+
+        if (string.IsNullOrWhiteSpace(NewCustomerName))
+        {
+            ErrorMessage = _languageService.Translate("Name is required.");
+            return;
+        }
+
+        if (_languageService.ParseDecimal(NewCustomerCreditLimitText) is not decimal limit || limit < 0)
+        {
+            ErrorMessage = _languageService.Translate("Enter a valid credit limit.");
+            return;
+        }
+
+        try
+        {
+            IsBusy = true;
+            var customerId = await _customerAccountService.CreateCustomerAsync(
+                NewCustomerName,
+                NewCustomerPhone,
+                NewCustomerEmail,
+                NewCustomerAddress,
+                limit);
+            StatusMessage = _languageService.Translate("Customer created successfully.");
+            await LoadCustomersAsync();
+            // The current search may leave the new customer out of the list; the selection then stays.
+            SelectedCustomer = Customers.FirstOrDefault(x => x.Id == customerId) ?? SelectedCustomer;
+            NewCustomerName = "";
+            NewCustomerPhone = "";
+            NewCustomerEmail = "";
+            NewCustomerAddress = "";
+            NewCustomerCreditLimitText = "0";
         }
         catch (Exception ex)
         {

@@ -108,6 +108,9 @@ public sealed partial class StockEntryViewModel : ObservableObject, IWorkspacePa
         Labels["New rack code"] = _languageService.Translate("New rack code");
         Labels["Add Rack"] = _languageService.Translate("Add Rack");
         Labels["New Product"] = _languageService.Translate("New Product");
+        Labels["SKU"] = _languageService.Translate("SKU");
+        Labels["Product name"] = _languageService.Translate("Product name");
+        Labels["Price"] = _languageService.Translate("Price");
         Labels["Add"] = _languageService.Translate("Add");
         Labels["Batch and Expiry"] = _languageService.Translate("Batch and Expiry");
         Labels["Batch number"] = _languageService.Translate("Batch number");

@@ -149,6 +149,7 @@ public sealed partial class B2bInvoiceViewModel : ObservableObject, IWorkspacePa
         Labels["Discount"] = _languageService.Translate("Discount");
         Labels["VAT"] = _languageService.Translate("VAT");
         Labels["Total"] = _languageService.Translate("Total");
+        Labels["Notes"] = _languageService.Translate("Notes");
     }
 
     public string VatSummary => _languageService.Translate("Wholesale pricing applied. Inclusive of applicable VAT.");
