@@ -51,7 +51,8 @@ public sealed class CsvDataService : ICsvDataService
         var categoryNames = await db.Categories.AsNoTracking().ToDictionaryAsync(x => x.Id, x => x.Name);
         var unitSymbols = await db.Units.AsNoTracking().ToDictionaryAsync(x => x.Id, x => x.Symbol);
         var tierIds = await db.PriceTiers.AsNoTracking().ToDictionaryAsync(x => x.Name, x => x.Id);
-        var prices = await db.ProductPrices.AsNoTracking().Where(x => x.ProductVariantId == null).ToListAsync();
+        var prices = (await db.ProductPrices.AsNoTracking().Where(x => x.ProductVariantId == null).ToListAsync())
+            .ToLookup(x => (x.ProductId, x.PriceTierId));
         var stockByProduct = await db.StockLedgerEntries.AsNoTracking()
             .GroupBy(x => x.ProductId)
             .Select(group => new { ProductId = group.Key, Quantity = group.Sum(x => x.QuantityMicroUnits) })
@@ -65,7 +66,7 @@ public sealed class CsvDataService : ICsvDataService
             string PriceText(string tier, string attributeKey)
             {
                 var price = tierIds.TryGetValue(tier, out var tierId)
-                    ? prices.FirstOrDefault(x => x.ProductId == product.Id && x.PriceTierId == tierId)
+                    ? prices[(product.Id, tierId)].FirstOrDefault()
                     : null;
                 var amount = price is not null ? price.PricePaisa / 100m : ReadDecimal(attributes, attributeKey);
                 return amount is { } value ? FormatMoney(value) : "";
@@ -78,9 +79,7 @@ public sealed class CsvDataService : ICsvDataService
                 product.PrimaryBarcode ?? "",
                 product.CategoryId is { } categoryId && categoryNames.TryGetValue(categoryId, out var categoryName) ? categoryName : "",
                 unitSymbols.TryGetValue(product.BaseUnitId, out var symbol) ? symbol : "",
-                PriceText(PriceColumns[0].Tier, PriceColumns[0].AttributeKey),
-                PriceText(PriceColumns[1].Tier, PriceColumns[1].AttributeKey),
-                PriceText(PriceColumns[2].Tier, PriceColumns[2].AttributeKey),
+                .. PriceColumns.Select(column => PriceText(column.Tier, column.AttributeKey)),
                 FormatNumber(ReadDecimal(attributes, "reorderLevel")),
                 FormatNumber(ReadDecimal(attributes, "reorderQuantity")),
                 product.IsActive ? "true" : "false",
