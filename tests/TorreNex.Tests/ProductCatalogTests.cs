@@ -31,13 +31,14 @@ public sealed class ProductCatalogTests
         {
             // The demo product has Retail and Wholesale tier rows but no Distributor row.
             var tracked = await db.Products.FindAsync(napa.Id);
-            tracked!.DynamicAttributesJson = """{"retailPrice": 99, "wholesalePrice": 88, "distributorPrice": 11.5}""";
+            tracked!.DynamicAttributesJson = """{"retailPrice": 99, "wholesalePrice": 88, "distributorPrice": 11.5, "requiresExpiryDate": true}""";
             await db.SaveChangesAsync();
         }
 
         var catalog = app.Get<IProductCatalogService>();
         var item = Assert.Single(await catalog.SearchProductsAsync("Napa"));
         Assert.Equal((15m, 12m, 11.5m, 20m), (item.RetailPrice, item.WholesalePrice, item.DistributorPrice, item.StockOnHand));
+        Assert.True(item.IsBatchTracked);
 
         await using (var db = app.CreateDb())
         {

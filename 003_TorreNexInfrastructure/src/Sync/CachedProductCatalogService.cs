@@ -290,7 +290,7 @@ public sealed class CachedProductCatalogService : IProductCatalogService
             var retail = GetTierPrice(priceRows, tierIds, product.Id, "Retail") ?? TryReadDecimal(product.DynamicAttributesJson, "retailPrice");
             var wholesale = GetTierPrice(priceRows, tierIds, product.Id, "Wholesale") ?? TryReadDecimal(product.DynamicAttributesJson, "wholesalePrice");
             var distributor = GetTierPrice(priceRows, tierIds, product.Id, "Distributor") ?? TryReadDecimal(product.DynamicAttributesJson, "distributorPrice");
-            var isBatchTracked = TryReadBool(product.DynamicAttributesJson, "isBatchTracked");
+            var isBatchTracked = TryReadBool(product.DynamicAttributesJson, "requiresExpiryDate");
 
             return new ProductCatalogItemDto(
                 product.Id,

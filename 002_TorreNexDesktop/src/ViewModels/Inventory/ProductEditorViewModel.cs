@@ -24,6 +24,10 @@ public sealed partial class ProductEditorViewModel : ObservableObject, IWorkspac
 
     private Guid? _editingProductId;
 
+    // Price tier name and the attribute key the editor keeps the same price under.
+    private static readonly (string Tier, string Key)[] TierPriceKeys =
+        [("Retail", "retailPrice"), ("Wholesale", "wholesalePrice"), ("Distributor", "distributorPrice")];
+
     public ObservableCollection<LookupItemViewModel> Categories { get; } = [];
     public ObservableCollection<LookupItemViewModel> Units { get; } = [];
     public ObservableCollection<DynamicPropertyViewModel> DynamicProperties { get; } = [];
@@ -140,13 +144,14 @@ public sealed partial class ProductEditorViewModel : ObservableObject, IWorkspac
         var normalizedBarcode = string.IsNullOrWhiteSpace(Barcode) ? null : Barcode.Trim();
         var attributesJson = BuildDynamicAttributesJson();
 
+        var productId = _editingProductId ?? Guid.NewGuid();
         if (_editingProductId is null)
         {
             // ValidateAsync has already rejected a null base unit Id, so the Value access here
             // relies on validation having passed.
             var product = new Product
             {
-                Id = Guid.NewGuid(),
+                Id = productId,
                 CategoryId = SelectedCategory?.Id,
                 BaseUnitId = SelectedBaseUnit!.Id!.Value,
                 Sku = normalizedSku,
@@ -179,19 +184,33 @@ public sealed partial class ProductEditorViewModel : ObservableObject, IWorkspac
             product.IsDirty = true;
         }
 
+        // The catalogue, CSV export and barcode sticker read a tier row before the attribute, so
+        // each priced tier that exists gets its row written too, as the CSV product import does.
+        var tierIds = await _db.PriceTiers.AsNoTracking().ToDictionaryAsync(x => x.Name, x => x.Id);
+        foreach (var (tier, key) in TierPriceKeys)
+        {
+            if (TryParseNumber(DynamicProperties.FirstOrDefault(x => x.Key == key)?.Value) is not { } price || !tierIds.TryGetValue(tier, out var tierId))
+                continue;
+            var productPrice = await _db.ProductPrices.FirstOrDefaultAsync(x => x.ProductId == productId && x.PriceTierId == tierId && x.ProductVariantId == null);
+            if (productPrice is null)
+                _db.ProductPrices.Add(productPrice = new ProductPrice { ProductId = productId, PriceTierId = tierId });
+            productPrice.PricePaisa = decimal.ToInt64(decimal.Round(price * 100m, 0, MidpointRounding.AwayFromZero));
+        }
+
         await _db.SaveChangesAsync();
         // The cache is invalidated only after the save succeeds. If SaveChangesAsync throws, the
         // cache is left untouched.
         _productCatalog.Invalidate();
 
-        StatusMessage = _editingProductId is null
+        // After a create, the form is cleared for the next entry and shows the confirmation. After
+        // an edit, the form stays on the same product.
+        var created = _editingProductId is null;
+        if (created)
+            NewProduct();
+
+        StatusMessage = created
             ? Tr.Get("Product saved. Feature-enabled attributes were kept separate from the standard product columns.")
             : Tr.Get("Product updated.");
-
-        // After a create, the form is cleared for the next entry. After an edit, the form stays on
-        // the same product.
-        if (_editingProductId is null)
-            NewProduct();
     }
 
     [RelayCommand]
@@ -261,6 +280,17 @@ public sealed partial class ProductEditorViewModel : ObservableObject, IWorkspac
         SelectedCategory = Categories.FirstOrDefault(x => x.Id == product.CategoryId) ?? Categories.FirstOrDefault();
         SelectedBaseUnit = Units.FirstOrDefault(x => x.Id == product.BaseUnitId) ?? Units.FirstOrDefault();
         BuildDynamicProperties(product.DynamicAttributesJson);
+
+        // Where a tier row exists the form shows its price, the one the catalogue sells at.
+        var tierPrices = await _db.ProductPrices.AsNoTracking()
+            .Where(x => x.ProductId == product.Id && x.ProductVariantId == null)
+            .Join(_db.PriceTiers, x => x.PriceTierId, x => x.Id, (price, tier) => new { tier.Name, price.PricePaisa })
+            .ToListAsync(cancellationToken);
+        foreach (var (tier, key) in TierPriceKeys)
+        {
+            if (tierPrices.FirstOrDefault(x => x.Name == tier) is { } tierPrice)
+                DynamicProperties.First(x => x.Key == key).Value = (tierPrice.PricePaisa / 100m).ToString(CultureInfo.InvariantCulture);
+        }
     }
 
     private void BuildDynamicProperties(string attributesJson)

@@ -324,8 +324,10 @@ public sealed partial class StockEntryViewModel : ObservableObject, IWorkspacePa
                 _productCatalog.Invalidate();
                 StatusMessage = _languageService.Translate("Stock entry saved.");
                 // Product, movement type and location stay selected so that several lines can be
-                // entered one after another. Only the per-entry fields are cleared.
+                // entered one after another. Only the per-entry fields are cleared, and the
+                // product's warranty end is filled again for the next serial.
                 ResetEntryFields();
+                ApplyProductTrackingDefaults(SelectedProduct);
             }
             catch (Exception ex)
             {
