@@ -37,12 +37,13 @@ public sealed class ReportsTests
     }
 
     [Fact]
-    public async Task The_grand_audit_workbook_reopens_with_its_sheets_headers_and_customer_balances()
+    public async Task The_grand_audit_workbook_reopens_with_its_sheets_headers_expenses_and_customer_balances()
     {
         await using var app = await TestApp.StartAsync();
         var customers = app.Get<ICustomerAccountService>();
         var customerId = await customers.CreateCustomerAsync("Rahim Uddin", "01711000000", null, null, creditLimit: 5_000m);
         await customers.RecordCreditSaleAsync(customerId, Guid.NewGuid(), "POS-1001", 200_000);
+        await app.Get<IAccountingService>().RecordExpenseAsync(new ExpenseRecordRequest(DateTime.UtcNow, "Rent", 10_000, "Cash", null));
         var path = Path.Combine(TestApp.StorageRoot, $"audit-{Guid.NewGuid():N}.xlsx");
 
         var result = await app.Get<IAnalyticsService>().ExportGrandAuditReportAsync(path);
@@ -50,6 +51,9 @@ public sealed class ReportsTests
         using var workbook = new XLWorkbook(result.OutputPath);
         Assert.Equal(new[] { "Sales", "Purchases", "Expenses", "Customer Balances" }, workbook.Worksheets.Select(x => x.Name));
         Assert.Equal(new[] { "Invoice", "Date", "Customer", "Product", "Qty", "Unit", "Line Total", "Discount", "Tax", "Status" }, HeaderRow(workbook.Worksheet("Sales")));
+        var expenses = workbook.Worksheet("Expenses");
+        Assert.Equal(("Rent Expense", "6100", 100m), (expenses.Cell(2, 2).GetString(), expenses.Cell(2, 3).GetString(), expenses.Cell(2, 5).GetValue<decimal>()));
+        Assert.StartsWith("JV-EXP-", expenses.Cell(2, 4).GetString());
         var balances = workbook.Worksheet("Customer Balances");
         Assert.Equal(new[] { "Customer", "Phone", "Credit Limit", "Current Due", "Available Credit", "Loyalty Points" }, HeaderRow(balances));
         Assert.Equal(("Rahim Uddin", 2_000m, 3_000m), (balances.Cell(2, 1).GetString(), balances.Cell(2, 4).GetValue<decimal>(), balances.Cell(2, 5).GetValue<decimal>()));

@@ -477,16 +477,19 @@ public sealed class AnalyticsService : IAnalyticsService
             _languageService.Translate("Amount")
         });
 
-        var expenses = await db.Expenses
+        // AccountingService.RecordExpenseAsync records an expense as a journal entry; its debit
+        // line carries the expense account and the amount, the voucher number is the reference.
+        var expenses = await db.JournalLines
             .AsNoTracking()
-            .OrderByDescending(x => x.ExpenseDateUtc)
+            .Where(x => x.JournalEntry.SourceDocumentType == "OperationalExpense" && x.DebitPaisa > 0)
+            .OrderByDescending(x => x.JournalEntry.EntryDateUtc)
             .Select(x => new
             {
-                x.ExpenseDateUtc,
-                Category = x.ExpenseCategory.Name,
+                ExpenseDateUtc = x.JournalEntry.EntryDateUtc,
+                Category = x.LedgerAccount.Name,
                 Account = x.LedgerAccount.Code,
-                x.ReferenceNo,
-                AmountPaisa = (long?)x.AmountPaisa ?? 0L
+                ReferenceNo = x.JournalEntry.VoucherNo,
+                AmountPaisa = x.DebitPaisa
             })
             .Take(10000)
             .ToListAsync(cancellationToken);

@@ -300,7 +300,8 @@ public sealed partial class ReportsDashboardViewModel : ObservableObject, IWorks
 
     private void ApplyOwnerSnapshot(OwnerDashboardSnapshot snapshot)
     {
-        TodaysRevenue = snapshot.TotalSales;
+        // The daily trend ends on today, so its last point is today's revenue.
+        TodaysRevenue = snapshot.DailySalesTrend.LastOrDefault()?.Revenue ?? 0m;
         TotalReceivables = snapshot.TotalCreditReceivables;
         TotalInventoryValuation = snapshot.CurrentStockValue;
         MonthlyNetProfit = snapshot.MonthlyProfit;
@@ -506,7 +507,7 @@ public sealed partial class ReportsDashboardViewModel : ObservableObject, IWorks
             // exactly zero is labelled Inflow.
             var net = (row.DebitPaisa - row.CreditPaisa) / 100m;
             CashBookRows.Add(new CashBookRowViewModel(
-                row.EntryDateUtc,
+                row.EntryDateUtc.ToLocalTime(),
                 row.VoucherNo,
                 row.Narration,
                 row.AccountName,
