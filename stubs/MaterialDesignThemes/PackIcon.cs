@@ -5,7 +5,7 @@ using System.Windows.Media;
 
 namespace MaterialDesignThemes.Wpf;
 
-public class PackIcon : Control
+public class PackIcon : ContentControl
 {
     public static readonly DependencyProperty KindProperty = DependencyProperty.Register(
         nameof(Kind),
@@ -22,7 +22,7 @@ public class PackIcon : Control
 
     public PackIcon()
     {
-        AddVisualChild(_glyph);
+        Content = _glyph;
         UpdateGlyph();
     }
 
@@ -30,22 +30,6 @@ public class PackIcon : Control
     {
         get => (PackIconKind)GetValue(KindProperty);
         set => SetValue(KindProperty, value);
-    }
-
-    protected override int VisualChildrenCount => 1;
-
-    protected override Visual GetVisualChild(int index) => _glyph;
-
-    protected override Size MeasureOverride(Size constraint)
-    {
-        _glyph.Measure(constraint);
-        return _glyph.DesiredSize;
-    }
-
-    protected override Size ArrangeOverride(Size arrangeBounds)
-    {
-        _glyph.Arrange(new Rect(arrangeBounds));
-        return arrangeBounds;
     }
 
     private void UpdateGlyph()
