@@ -54,6 +54,50 @@ public sealed class LanSyncTests
         }
     }
 
+    [Fact]
+    public async Task A_server_with_an_api_key_serves_only_the_tills_that_send_it()
+    {
+        var port = FreeLoopbackPort();
+        await using var server = await TestApp.StartAsync(new Dictionary<string, string?>
+        {
+            ["LanSync:Mode"] = "Server",
+            ["LanSync:ServerPort"] = port.ToString(),
+            ["LanSync:ApiKey"] = "shop-key"
+        });
+        await SeedPharmacyAsync(server);
+        var bridge = ActivatorUtilities.CreateInstance<InternalApiBridgeHostedService>(server.Services);
+        await bridge.StartAsync(CancellationToken.None);
+        try
+        {
+            var napa = await ProductAsync(server, NapaSku);
+            foreach (var (key, allowed) in new[] { ("shop-key", true), ("other-key", false), ("", false) })
+            {
+                await using var client = await TestApp.StartAsync(new Dictionary<string, string?>
+                {
+                    ["LanSync:Mode"] = "Client",
+                    ["LanSync:ServerUrl"] = $"http://127.0.0.1:{port}",
+                    ["LanSync:ApiKey"] = key
+                });
+                var sale = client.Get<ISalesSyncService>().PostPosSaleAsync(Sale(napa, 1m, 15m));
+                if (allowed)
+                {
+                    Assert.True((await sale).Accepted);
+                }
+                else
+                {
+                    var refused = await Assert.ThrowsAsync<HttpRequestException>(() => sale);
+                    Assert.Equal(HttpStatusCode.Unauthorized, refused.StatusCode);
+                }
+            }
+
+            Assert.Equal(19m, await StockAsync(server, napa.Id));
+        }
+        finally
+        {
+            await bridge.StopAsync(CancellationToken.None);
+        }
+    }
+
     private static int FreeLoopbackPort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);

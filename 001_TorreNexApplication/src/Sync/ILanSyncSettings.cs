@@ -11,4 +11,8 @@ public interface ILanSyncSettings
     /// Lifetime of the cached product list, in seconds.
     /// </summary>
     int ProductCacheSeconds { get; }
+    /// <summary>
+    /// Shared key that a server requires and a client sends; empty leaves the LAN API open.
+    /// </summary>
+    string ApiKey { get; }
 }

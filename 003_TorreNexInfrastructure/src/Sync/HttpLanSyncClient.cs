@@ -1,3 +1,4 @@
+using System.Net;
 using System.Net.Http.Json;
 using TorreNex.Application.Sync;
 
@@ -15,6 +16,10 @@ public sealed class HttpLanSyncClient : ILanSyncClient, IDisposable
         {
             Timeout = TimeSpan.FromSeconds(12)
         };
+        if (settings.ApiKey.Length > 0)
+        {
+            _httpClient.DefaultRequestHeaders.Add(InternalApiBridgeHostedService.ApiKeyHeader, settings.ApiKey);
+        }
     }
 
     public async Task<IReadOnlyList<ProductCatalogItemDto>> GetProductsAsync(
@@ -54,6 +59,13 @@ public sealed class HttpLanSyncClient : ILanSyncClient, IDisposable
             $"{_settings.ServerUrl}/api/sales",
             request,
             cancellationToken);
+
+        // The server answers a refused sale with 400 and its response; any other failure status
+        // carries no sale response.
+        if (response.StatusCode != HttpStatusCode.BadRequest)
+        {
+            response.EnsureSuccessStatusCode();
+        }
 
         var result = await response.Content.ReadFromJsonAsync<SaleSyncResponseDto>(cancellationToken);
         if (result is not null)

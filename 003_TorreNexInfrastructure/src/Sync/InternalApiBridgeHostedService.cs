@@ -1,3 +1,5 @@
+using System.Security.Cryptography;
+using System.Text;
 using TorreNex.Application.Sync;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
@@ -8,6 +10,7 @@ namespace TorreNex.Infrastructure.Sync;
 
 public sealed class InternalApiBridgeHostedService : IHostedService
 {
+    public const string ApiKeyHeader = "X-Api-Key";
     private readonly ILanSyncSettings _settings;
     private readonly IProductCatalogService _productCatalog;
     private readonly ISalesSyncService _salesSync;
@@ -38,6 +41,23 @@ public sealed class InternalApiBridgeHostedService : IHostedService
         builder.Logging.ClearProviders();
         _app = builder.Build();
         _app.Urls.Add($"http://0.0.0.0:{_settings.ServerPort}");
+        // Other tills reach the bridge over the LAN; with LanSync:ApiKey set, only those that send
+        // the same key are served.
+        if (_settings.ApiKey.Length > 0)
+        {
+            var expectedKey = Encoding.UTF8.GetBytes(_settings.ApiKey);
+            _app.Use(async (context, next) =>
+            {
+                var sentKey = Encoding.UTF8.GetBytes(context.Request.Headers[ApiKeyHeader].ToString());
+                if (CryptographicOperations.FixedTimeEquals(sentKey, expectedKey))
+                {
+                    await next(context);
+                    return;
+                }
+
+                context.Response.StatusCode = StatusCodes.Status401Unauthorized;
+            });
+        }
 
         _app.MapGet("/api/health", () => Results.Ok(new
         {

@@ -11,6 +11,7 @@ public sealed class LanSyncSettings : ILanSyncSettings
         ServerUrl = NormalizeServerUrl(configuration["LanSync:ServerUrl"]);
         ServerPort = TryReadInt(configuration["LanSync:ServerPort"], 5000);
         ProductCacheSeconds = Math.Clamp(TryReadInt(configuration["LanSync:ProductCacheSeconds"], 30), 1, 600);
+        ApiKey = configuration["LanSync:ApiKey"]?.Trim() ?? "";
     }
 
     public string Mode { get; }
@@ -19,6 +20,7 @@ public sealed class LanSyncSettings : ILanSyncSettings
     public string ServerUrl { get; }
     public int ServerPort { get; }
     public int ProductCacheSeconds { get; }
+    public string ApiKey { get; }
 
     private static int TryReadInt(string? value, int fallback)
     {
