@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using TorreNex.Application.Customers;
 using TorreNex.Application.Sync;
+using TorreNex.Domain.Inventory;
 using Xunit;
 using static TorreNex.Tests.SalesInventorySeed;
 
@@ -31,7 +32,8 @@ public sealed class SalesTests
         var journal = await db.JournalEntries.Include(x => x.Lines).ThenInclude(x => x.LedgerAccount)
             .SingleAsync(x => x.SourceDocumentId == invoice.Id);
         Assert.Equal(journal.Lines.Sum(x => x.DebitPaisa), journal.Lines.Sum(x => x.CreditPaisa));
-        // Demo stock costs 80% of retail: 3 x 12.00.
+        // Demo stock costs 80% of retail: 3 x 12.00, as the product's cost and MRP attributes say.
+        Assert.Equal("""{"cost":12,"mrp":15,"reorderLevel":5}""", napa.DynamicAttributesJson);
         Assert.Equal(3600, journal.Lines.Single(x => x.LedgerAccount.Code == "5000").DebitPaisa);
         Assert.Equal(3600, journal.Lines.Single(x => x.LedgerAccount.Code == "1200").CreditPaisa);
         Assert.Equal(4500, journal.Lines.Single(x => x.LedgerAccount.Code == "4000").CreditPaisa);
@@ -81,5 +83,33 @@ public sealed class SalesTests
         await using var db = app.CreateDb();
         Assert.False(await db.SalesInvoices.AnyAsync());
         Assert.Equal(20m, await StockAsync(app, napa.Id));
+    }
+
+    [Fact]
+    public async Task Two_tills_selling_at_once_and_unbatched_lines_beside_a_batch_cannot_sell_more_than_the_stock()
+    {
+        await using var app = await TestApp.StartAsync();
+        await SeedPharmacyAsync(app);
+        var napa = await ProductAsync(app, NapaSku);
+        var fenadin = await ProductAsync(app, FenadinSku);
+        var sales = app.Get<ISalesSyncService>();
+
+        var together = await Task.WhenAll(Enumerable.Range(0, 2).Select(_ => Task.Run(() => sales.PostPosSaleAsync(Sale(napa, 15m, 15m)))));
+        Assert.Equal(1, together.Count(x => x.Accepted));
+        Assert.Equal(5m, await StockAsync(app, napa.Id));
+
+        // Fenadin: 20 units without a batch and 5 in batch B-1, so 25 in all.
+        var batch = new ProductBatch { ProductId = fenadin.Id, BatchNo = "B-1" };
+        await using (var db = app.CreateDb())
+        {
+            db.ProductBatches.Add(batch);
+            db.StockLedgerEntries.Add(new StockLedgerEntry { OccurredAtUtc = DateTime.UtcNow, ProductId = fenadin.Id, ProductBatchId = batch.Id, QuantityMicroUnits = 5_000_000, MovementType = "Purchase" });
+            await db.SaveChangesAsync();
+        }
+
+        var line = Sale(fenadin, 5m, 8m).Lines[0];
+        var mixed = await sales.PostPosSaleAsync(Sale(fenadin, 26m, 8m) with { Lines = [line with { BatchId = batch.Id }, line with { Quantity = 21m, LineTotal = 168m }] });
+        Assert.Equal((false, "Fenadin 120mg has insufficient stock on the master register."), (mixed.Accepted, mixed.Message));
+        Assert.Equal(25m, await StockAsync(app, fenadin.Id));
     }
 }

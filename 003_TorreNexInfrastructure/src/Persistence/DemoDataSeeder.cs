@@ -61,6 +61,8 @@ public static class DemoDataSeeder
                 await db.SaveChangesAsync(cancellationToken);
             }
 
+            // Unit cost is 80% of retail, truncated toward zero: 1500 paisa gives 1200.
+            var unitCostPaisa = (long)(sample.RetailPricePaisa * 0.8m);
             var product = new Product
             {
                 Name = sample.Name,
@@ -70,8 +72,8 @@ public static class DemoDataSeeder
                 BaseUnitId = pcsUnit.Id,
                 IsActive = true,
                 DynamicAttributesJson = JsonSerializer.Serialize(new { 
-                    cost = (decimal)sample.RetailPricePaisa / 100m, 
-                    mrp = (decimal)sample.WholesalePricePaisa / 100m,
+                    cost = unitCostPaisa / 100m, 
+                    mrp = (decimal)sample.RetailPricePaisa / 100m,
                     reorderLevel = 5 
                 })
             };
@@ -96,15 +98,14 @@ public static class DemoDataSeeder
                 });
             }
 
-            // Quantities are in micro-units (1 unit = 1,000,000), so 20000000 is 20 units. Unit
-            // cost is 80% of retail, truncated toward zero: 1500 paisa gives 1200.
+            // Quantities are in micro-units (1 unit = 1,000,000), so 20000000 is 20 units.
             db.StockLedgerEntries.Add(new StockLedgerEntry
             {
                 OccurredAtUtc = DateTime.UtcNow,
                 ProductId = product.Id,
                 QuantityMicroUnits = 20000000L, // 20 units opening balance
                 MovementType = "Opening Balance",
-                UnitCostPaisa = (long)(sample.RetailPricePaisa * 0.8m)
+                UnitCostPaisa = unitCostPaisa
             });
         }
 

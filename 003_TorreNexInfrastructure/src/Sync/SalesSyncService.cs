@@ -96,13 +96,15 @@ public sealed class SalesSyncService : ISalesSyncService
         }
 
         await using var db = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
+        // The transaction takes SQLite's write lock before stock is read, so two tills posting at
+        // once are checked one after the other.
+        await using var transaction = await db.Database.BeginTransactionAsync(cancellationToken);
         var validationError = await ValidateStockAsync(db, request.Lines, cancellationToken);
         if (validationError is not null)
         {
             return new SaleSyncResponseDto(false, null, string.Empty, validationError);
         }
 
-        await using var transaction = await db.Database.BeginTransactionAsync(cancellationToken);
         var invoiceNo = string.IsNullOrWhiteSpace(request.RequestedInvoiceNo)
             ? $"POS-{DateTime.Now:yyyyMMddHHmmssfff}"
             : request.RequestedInvoiceNo.Trim();
@@ -125,8 +127,9 @@ public sealed class SalesSyncService : ISalesSyncService
                 amountReceived = request.AmountReceived,
                 changeDue = request.ChangeDue,
                 redeemedPoints = request.RedeemedPoints,
-                immediatePaidAmount = request.Payments?.Sum(x => x.Amount)
-                    ?? (isCreditSale ? 0m : request.NetAmount),
+                immediatePaidAmount = request.Payments is { Count: > 0 } payments
+                    ? payments.Sum(x => x.Amount)
+                    : isCreditSale ? 0m : request.NetAmount,
                 outstandingDueAmount = isCreditSale ? request.NetAmount : 0m,
                 payments = request.Payments?.Select(x => new
                 {
@@ -324,7 +327,10 @@ public sealed class SalesSyncService : ISalesSyncService
 
         foreach (var group in lines.GroupBy(x => new { x.ProductId, x.BatchId }))
         {
-            var requestedQuantity = group.Sum(x => x.Quantity);
+            // Unbatched lines draw on the product's whole stock, which its batch lines share.
+            var requestedQuantity = group.Key.BatchId is null
+                ? lines.Where(x => x.ProductId == group.Key.ProductId).Sum(x => x.Quantity)
+                : group.Sum(x => x.Quantity);
             var availableQuantity = group.Key.BatchId is null
                 ? productLookup.GetValueOrDefault(group.Key.ProductId)
                 : batchLookup.GetValueOrDefault((group.Key.ProductId, group.Key.BatchId.Value));
