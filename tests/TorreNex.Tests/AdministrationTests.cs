@@ -49,6 +49,22 @@ public sealed class AdministrationTests
     }
 
     [Fact]
+    public async Task Vacuum_gives_the_pages_of_deleted_rows_back()
+    {
+        await using var app = await TestApp.StartAsync();
+        await using (var db = app.CreateDb())
+        {
+            db.Customers.AddRange(Enumerable.Range(0, 2000).Select(x => new Customer { Name = $"Customer {x}", Address = new string('x', 200) }));
+            await db.SaveChangesAsync();
+            await db.Customers.IgnoreQueryFilters().ExecuteDeleteAsync();
+        }
+
+        Assert.True(await FreePagesAsync(app) > 0);
+        await app.Get<IDatabaseBackupService>().VacuumDatabaseAsync();
+        Assert.Equal(0, await FreePagesAsync(app));
+    }
+
+    [Fact]
     public async Task Role_and_permission_checks_ignore_case_and_a_super_admin_passes_them_all()
     {
         await using var app = await TestApp.StartAsync();
@@ -108,6 +124,12 @@ public sealed class AdministrationTests
                 Assert.Equal((key, false), (key, await gate.IsEnabledAsync(key)));
             }
         }
+    }
+
+    private static async Task<long> FreePagesAsync(TestApp app)
+    {
+        await using var db = app.CreateDb();
+        return await db.Database.SqlQueryRaw<long>("SELECT freelist_count AS Value FROM pragma_freelist_count").SingleAsync();
     }
 
     private static async Task<List<string>> CustomerNamesAsync(TestApp app)

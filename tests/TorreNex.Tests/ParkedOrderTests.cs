@@ -29,6 +29,15 @@ public sealed class ParkedOrderTests
 
         await parked.DeleteParkedOrderAsync(orders[1].Id);
         Assert.Empty(await parked.GetParkedOrdersAsync());
-        Assert.True(File.Exists(Path.Combine(TestApp.StorageRoot, "TorreNex", "parked_orders.json")));
+        var storagePath = Path.Combine(TestApp.StorageRoot, "TorreNex", "parked_orders.json");
+        Assert.True(File.Exists(storagePath));
+
+        // A file that cannot be read is listed as empty, and parking fails rather than overwrite it.
+        const string damaged = "[{\"Id\":";
+        await File.WriteAllTextAsync(storagePath, damaged);
+        Assert.Empty(await parked.GetParkedOrdersAsync());
+        await Assert.ThrowsAnyAsync<Exception>(() => parked.ParkOrderAsync("Walk-in", 10m, "[]"));
+        Assert.Equal(damaged, await File.ReadAllTextAsync(storagePath));
+        File.Delete(storagePath);
     }
 }

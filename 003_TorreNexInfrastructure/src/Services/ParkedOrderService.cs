@@ -33,7 +33,16 @@ public sealed class ParkedOrderService : IParkedOrderService
 
     public async Task<IReadOnlyList<ParkedOrder>> GetParkedOrdersAsync()
     {
-        return await LoadOrdersAsync();
+        // Only the listing shows an unreadable file as empty; parking and deleting fail instead of
+        // overwriting it.
+        try
+        {
+            return await LoadOrdersAsync();
+        }
+        catch
+        {
+            return new List<ParkedOrder>();
+        }
     }
 
     public async Task DeleteParkedOrderAsync(Guid id)
@@ -54,16 +63,9 @@ public sealed class ParkedOrderService : IParkedOrderService
             return new List<ParkedOrder>();
         }
 
-        try
-        {
-            var json = await File.ReadAllTextAsync(_storagePath);
-            // A file that holds JSON null gives an empty list instead of null.
-            return JsonSerializer.Deserialize<List<ParkedOrder>>(json) ?? new List<ParkedOrder>();
-        }
-        catch
-        {
-            return new List<ParkedOrder>();
-        }
+        var json = await File.ReadAllTextAsync(_storagePath);
+        // A file that holds JSON null gives an empty list instead of null.
+        return JsonSerializer.Deserialize<List<ParkedOrder>>(json) ?? new List<ParkedOrder>();
     }
 
     private async Task SaveOrdersAsync(List<ParkedOrder> orders)

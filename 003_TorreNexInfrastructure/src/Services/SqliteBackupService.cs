@@ -24,7 +24,7 @@ public sealed class SqliteBackupService : IDatabaseBackupService
     {
         _logger.LogInformation("Running VACUUM on the SQLite database.");
         await using var db = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
-        await db.Database.ExecuteSqlRawAsync("PRAGMA vacuum;", cancellationToken);
+        await db.Database.ExecuteSqlRawAsync("VACUUM;", cancellationToken);
         _logger.LogInformation("VACUUM completed successfully.");
     }
 
@@ -141,6 +141,8 @@ public sealed class SqliteBackupService : IDatabaseBackupService
                 // integrity check.
                 testConnection.Open();
                 testConnection.Close();
+                // A pooled handle would keep the extracted file open and stop its deletion below.
+                SqliteConnection.ClearPool(testConnection);
             }
 
             // 2. Safe Pre-Restore Emergency Backup
@@ -173,6 +175,7 @@ public sealed class SqliteBackupService : IDatabaseBackupService
                     sourceConnection.BackupDatabase(liveConnection);
 
                     sourceConnection.Close();
+                    SqliteConnection.ClearPool(sourceConnection);
                     _logger.LogInformation("Database restored successfully from backup.");
                 }
             }
