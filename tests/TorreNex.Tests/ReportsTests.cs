@@ -87,6 +87,19 @@ public sealed class ReportsTests
         Assert.Contains("Rent Expense BDT 100.00", text);
     }
 
+    [Fact]
+    public async Task Tables_with_brackets_or_a_repeated_title_export_to_sheets_of_their_own()
+    {
+        await using var app = await TestApp.StartAsync();
+        ReportExportTable Table(string title) => new(title, ["Item"], [["Napa"]]);
+        var report = new ReportExportDocument("Stock", "", DateTime.Now, [Table("Stock [May]: A?"), Table("Sales"), Table("Sales")]);
+
+        var excel = await app.Get<IExcelReportExportService>().ExportReportAsync(report, Path.Combine(TestApp.StorageRoot, $"report-{Guid.NewGuid():N}.xlsx"));
+
+        using var workbook = new XLWorkbook(excel.OutputPath);
+        Assert.Equal(["Stock May A", "Sales", "Sales (2)"], workbook.Worksheets.Select(x => x.Name));
+    }
+
     private static IEnumerable<string> HeaderRow(IXLWorksheet sheet) => sheet.Row(1).CellsUsed().Select(x => x.GetString());
 
     /// <summary>A posted sale as the POS leaves it: the invoice, its cash payment if any, and its journal.</summary>

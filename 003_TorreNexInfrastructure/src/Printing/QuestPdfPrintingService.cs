@@ -719,12 +719,12 @@ public sealed class QuestPdfPrintingService : IPrintingService
 
     /// <summary>
     /// Lower-cases the text and replaces every non-letter, non-digit character with a dash, then
-    /// trims edge dashes. For example, "Daily Sales" becomes "daily-sales". An empty input falls
-    /// back to "report".
+    /// trims edge dashes. For example, "Daily Sales" becomes "daily-sales". When nothing is left, it
+    /// falls back to "report".
     /// </summary>
     private static string NormalizeFileStem(string value)
     {
-        var normalized = new string(value.ToLowerInvariant().Select(x => char.IsLetterOrDigit(x) ? x : '-').ToArray());
-        return string.IsNullOrWhiteSpace(normalized) ? "report" : normalized.Trim('-');
+        var normalized = new string(value.ToLowerInvariant().Select(x => char.IsLetterOrDigit(x) ? x : '-').ToArray()).Trim('-');
+        return string.IsNullOrWhiteSpace(normalized) ? "report" : normalized;
     }
 }

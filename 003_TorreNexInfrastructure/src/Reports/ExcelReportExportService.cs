@@ -12,7 +12,7 @@ public sealed class ExcelReportExportService : IExcelReportExportService
         using var workbook = new XLWorkbook();
         foreach (var table in document.Tables)
         {
-            var worksheet = workbook.Worksheets.Add(CreateWorksheetName(table.Title));
+            var worksheet = workbook.Worksheets.Add(CreateWorksheetName(table.Title, workbook));
             worksheet.Cell(1, 1).Value = document.Title;
             // Width follows the header count but never drops below one column, so a table without
             // headers still gets a one-cell merge.
@@ -63,22 +63,29 @@ public sealed class ExcelReportExportService : IExcelReportExportService
         return targetFilePath;
     }
 
-    private static string CreateWorksheetName(string title)
+    private static string CreateWorksheetName(string title, XLWorkbook workbook)
     {
         // A table title is filtered with the file-name invalid set, which also contains path
-        // separators, before being used as a sheet name.
-        var safe = new string(title.Where(x => !Path.GetInvalidFileNameChars().Contains(x)).ToArray());
-        // Sheet names are capped at 31 characters; two titles that share their first 31 characters
-        // give the same name, and adding the second sheet then fails.
-        return string.IsNullOrWhiteSpace(safe) ? "Report" : safe[..Math.Min(31, safe.Length)];
+        // separators, and the characters Excel forbids in sheet names, before being used as one.
+        var safe = new string(title.Where(x => !Path.GetInvalidFileNameChars().Contains(x) && !"\\/?*[]:".Contains(x)).ToArray());
+        // Sheet names are capped at 31 characters and must differ, so a repeated name gets a
+        // number: "Sales", "Sales (2)".
+        var name = string.IsNullOrWhiteSpace(safe) ? "Report" : safe;
+        var unique = name[..Math.Min(31, name.Length)];
+        for (var copy = 2; workbook.Worksheets.Contains(unique); copy++)
+        {
+            var suffix = $" ({copy})";
+            unique = name[..Math.Min(31 - suffix.Length, name.Length)] + suffix;
+        }
+
+        return unique;
     }
 
     private static string CreateFileStem(string title)
     {
         // Every non-letter, non-digit becomes a dash, so "Sales Report 2" gives "sales-report-2".
-        var safe = new string(title.ToLowerInvariant().Select(x => char.IsLetterOrDigit(x) ? x : '-').ToArray());
-        // The emptiness check runs before trimming, so an all-punctuation title comes out as an
-        // empty stem, which the document-path helper later replaces.
-        return string.IsNullOrWhiteSpace(safe) ? "report" : safe.Trim('-');
+        var safe = new string(title.ToLowerInvariant().Select(x => char.IsLetterOrDigit(x) ? x : '-').ToArray()).Trim('-');
+        // An all-punctuation title leaves nothing, so it falls back to "report".
+        return string.IsNullOrWhiteSpace(safe) ? "report" : safe;
     }
 }
