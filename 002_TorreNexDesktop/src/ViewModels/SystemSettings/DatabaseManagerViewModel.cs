@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.IO;
+using System.Text.Json.Nodes;
 using TorreNex.Application.Abstractions;
 using TorreNex.Application.Localization;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -196,11 +197,16 @@ public sealed partial class DatabaseManagerViewModel : ObservableObject, IWorksp
             return;
         }
 
+        IsSuccess = false;
+        IsError = false;
         // This assignment triggers OnUsbBackupPathChanged, which saves the folder to the settings
-        // file.
+        // file and sets IsError with its message when that fails.
         UsbBackupPath = dialog.FolderName;
-        IsSuccess = true;
-        StatusMessage = string.Format(_languageService.Translate("USB backup path set to: {0}"), UsbBackupPath);
+        if (!IsError)
+        {
+            IsSuccess = true;
+            StatusMessage = string.Format(_languageService.Translate("USB backup path set to: {0}"), UsbBackupPath);
+        }
         // UsbBackupPathDisplay is computed, so it has to be raised by hand whenever UsbBackupPath
         // changes.
         OnPropertyChanged(nameof(UsbBackupPathDisplay));
@@ -346,9 +352,9 @@ public sealed partial class DatabaseManagerViewModel : ObservableObject, IWorksp
             return;
         }
 
-        // Unlike backup and restore, the CSV commands do not clear IsSuccess and IsError first, so
-        // a flag left from an earlier command can stay set next to the new message.
         IsBusy = true;
+        IsSuccess = false;
+        IsError = false;
         try
         {
             await _csvService.ExportProductsAsync(dialog.FileName);
@@ -383,6 +389,8 @@ public sealed partial class DatabaseManagerViewModel : ObservableObject, IWorksp
         }
 
         IsBusy = true;
+        IsSuccess = false;
+        IsError = false;
         try
         {
             await _csvService.ImportProductsAsync(dialog.FileName);
@@ -419,6 +427,8 @@ public sealed partial class DatabaseManagerViewModel : ObservableObject, IWorksp
         }
 
         IsBusy = true;
+        IsSuccess = false;
+        IsError = false;
         try
         {
             await _csvService.ExportCustomersAsync(dialog.FileName);
@@ -453,6 +463,8 @@ public sealed partial class DatabaseManagerViewModel : ObservableObject, IWorksp
         }
 
         IsBusy = true;
+        IsSuccess = false;
+        IsError = false;
         try
         {
             await _csvService.ImportCustomersAsync(dialog.FileName);
@@ -483,61 +495,45 @@ public sealed partial class DatabaseManagerViewModel : ObservableObject, IWorksp
             return;
         }
 
+        IsSuccess = false;
+        IsError = false;
         try
         {
             var settingsPath = TorreNex.Application.Storage.AppStoragePaths.GetPath("appsettings.json");
             var raw = File.Exists(settingsPath) ? File.ReadAllText(settingsPath) : "{}";
-            using var doc = System.Text.Json.JsonDocument.Parse(raw);
-            var root = doc.RootElement;
+            // Edited as a node tree, so other sections and other LanSync keys stay as they are,
+            // and a missing LanSync section is added rather than skipped.
+            var root = JsonNode.Parse(raw)!.AsObject();
+            var lanDict = root["LanSync"] as JsonObject ?? new JsonObject();
+            lanDict["Mode"] = SelectedLanMode?.Key ?? "Standalone";
+            // The port is fixed at 5000 here and in the client URL, which matches the
+            // ":5000" stripped from ServerUrl in the constructor.
+            lanDict["ServerPort"] = 5000;
 
-            var dict = new Dictionary<string, object?>();
-            foreach (var prop in root.EnumerateObject())
+            if (SelectedLanMode?.Key == "Client")
             {
-                if (prop.Name == "LanSync")
+                var ip = ServerIpText.Trim();
+                if (string.IsNullOrWhiteSpace(ip))
                 {
-                    var lanDict = new Dictionary<string, object?>();
-                    // Only an existing LanSync section is rewritten; if the settings file has
-                    // none, the mode and server address are not saved at all, yet the success
-                    // message still shows.
-                    lanDict["Mode"] = SelectedLanMode?.Key ?? "Standalone";
-                    // The port is fixed at 5000 here and in the client URL, which matches the
-                    // ":5000" stripped from ServerUrl in the constructor.
-                    lanDict["ServerPort"] = 5000;
-
-                    if (SelectedLanMode?.Key == "Client")
-                    {
-                        var ip = ServerIpText.Trim();
-                        if (string.IsNullOrWhiteSpace(ip))
-                        {
-                            IsError = true;
-                            StatusMessage = _languageService.Translate("Please enter a valid server IP address.");
-                            // Returns from inside the property loop, so nothing is written to disk
-                            // when a client has no server address.
-                            return;
-                        }
-                        var port = 5000;
-                        lanDict["ServerUrl"] = $"http://{ip}:{port}";
-                    }
-                    else if (SelectedLanMode?.Key == "Server")
-                    {
-                        lanDict["ServerUrl"] = "";
-                    }
-                    else
-                    {
-                        lanDict["ServerUrl"] = "";
-                    }
-
-                    dict["LanSync"] = lanDict;
+                    IsError = true;
+                    StatusMessage = _languageService.Translate("Please enter a valid server IP address.");
+                    // Nothing is written to disk when a client has no server address.
+                    return;
                 }
-                else
-                {
-                    // Other sections are written back as the JSON they were read as.
-                    dict[prop.Name] = prop.Value;
-                }
+                var port = 5000;
+                lanDict["ServerUrl"] = $"http://{ip}:{port}";
+            }
+            else if (SelectedLanMode?.Key == "Server")
+            {
+                lanDict["ServerUrl"] = "";
+            }
+            else
+            {
+                lanDict["ServerUrl"] = "";
             }
 
-            var updatedJson = System.Text.Json.JsonSerializer.Serialize(dict, new System.Text.Json.JsonSerializerOptions { WriteIndented = true });
-            File.WriteAllText(settingsPath, updatedJson);
+            root["LanSync"] = lanDict;
+            File.WriteAllText(settingsPath, root.ToJsonString(new System.Text.Json.JsonSerializerOptions { WriteIndented = true }));
             // LanStatusDisplay reads IConfiguration, which may not reflect the file just written,
             // so the shown status can stay old until restart.
             OnPropertyChanged(nameof(LanStatusDisplay));
@@ -588,48 +584,26 @@ public sealed partial class DatabaseManagerViewModel : ObservableObject, IWorksp
         {
             var settingsPath = TorreNex.Application.Storage.AppStoragePaths.GetPath("appsettings.json");
             var json = File.Exists(settingsPath) ? File.ReadAllText(settingsPath) : "{}";
-            using var doc = System.Text.Json.JsonDocument.Parse(json);
-            var root = doc.RootElement;
+            // Edited as a node tree, so other sections and other Backup values of any JSON type
+            // stay as they are, and a missing Backup section is added.
+            var root = JsonNode.Parse(json)!.AsObject();
+            var backupDict = root["Backup"] as JsonObject ?? new JsonObject();
 
-            // Nothing is written when the settings file has no Backup section, so a folder chosen
-            // in that case lasts only for this session and is not saved.
-            if (!root.TryGetProperty("Backup", out var backupEl)) return;
-
-            var currentPath = backupEl.TryGetProperty("UsbAutoBackupPath", out var pathEl)
-                ? pathEl.GetString() ?? ""
-                : "";
+            var currentPath = backupDict["UsbAutoBackupPath"]?.ToString() ?? "";
 
             if (currentPath == value) return;
 
-            var backupDict = new Dictionary<string, string>();
-            foreach (var prop in backupEl.EnumerateObject())
-            {
-                // GetString throws for any Backup value that is not a JSON string or null; the
-                // catch below then swallows it and the folder choice is silently not saved.
-                backupDict[prop.Name] = prop.Value.GetString() ?? "";
-            }
             backupDict["UsbAutoBackupPath"] = value;
-
-            var dict = new Dictionary<string, object?>();
-            foreach (var prop in root.EnumerateObject())
-            {
-                if (prop.Name == "Backup")
-                {
-                    dict["Backup"] = backupDict;
-                }
-                else
-                {
-                    // Sections other than Backup are written back as the JSON they were read as.
-                    dict[prop.Name] = prop.Value;
-                }
-            }
-
-            var updatedJson = System.Text.Json.JsonSerializer.Serialize(dict, new System.Text.Json.JsonSerializerOptions { WriteIndented = true });
-            File.WriteAllText(settingsPath, updatedJson);
+            root["Backup"] = backupDict;
+            File.WriteAllText(settingsPath, root.ToJsonString(new System.Text.Json.JsonSerializerOptions { WriteIndented = true }));
         }
-        catch
+        catch (Exception ex)
         {
-            // Ignore file persistence errors to not block UI
+            // Shown rather than dropped, so the browse command does not report an unsaved folder
+            // as set.
+            IsSuccess = false;
+            IsError = true;
+            StatusMessage = "✘ " + _languageService.Translate("Save failed") + ": " + ex.Message;
         }
     }
 
