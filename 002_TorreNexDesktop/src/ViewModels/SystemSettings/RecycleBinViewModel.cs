@@ -155,9 +155,6 @@ public sealed partial class RecycleBinViewModel : ObservableObject, IWorkspacePa
                 // Restoring a product also reactivates it, while a restored customer only loses
                 // the deleted flag.
                 product.IsActive = true;
-                // Restored products need the catalog cache refreshed to appear again. This runs
-                // before SaveChanges, so a failed save still invalidates the cache.
-                _productCatalog.Invalidate();
             }
             else if (SelectedItem.Type == RecycleBinItemType.Customer)
             {
@@ -167,6 +164,9 @@ public sealed partial class RecycleBinViewModel : ObservableObject, IWorkspacePa
             }
 
             await db.SaveChangesAsync(cancellationToken);
+            // Restored products need the catalog cache refreshed to appear again. This runs after
+            // SaveChanges, so a catalog load during the save cannot cache the pre-restore rows.
+            if (SelectedItem.Type == RecycleBinItemType.Product) _productCatalog.Invalidate();
             // SelectedItem is read before the refresh, because RefreshAsync replaces it with the
             // first remaining row.
             StatusMessage = string.Format(_languageService.Translate("{0} restored."), SelectedItem.ItemType);
