@@ -194,8 +194,9 @@ public sealed partial class LegalCenterViewModel : ObservableObject, IWorkspaceP
             OnPropertyChanged(nameof(UpdateStatusLabel));
 
             await _updateService.CheckForUpdatesManuallyAsync(cancellationToken);
-            // CurrentStatus is an untranslated key, so it is passed through Tr.Get for display.
-            StatusMessage = Tr.Get(_updateService.CurrentStatus);
+            // CurrentStatus is an untranslated key, so it is passed through Tr.Get for display,
+            // with NewVersion filled into a "{0}" placeholder as UpdateStatusLabel does.
+            StatusMessage = Tr.Get(_updateService.CurrentStatus, _updateService.NewVersion ?? "");
             OnPropertyChanged(nameof(UpdateStatusLabel));
 
             // The raw CurrentStatus is compared to the untranslated key before the translated text
