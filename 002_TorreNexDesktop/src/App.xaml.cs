@@ -202,20 +202,27 @@ public partial class App : System.Windows.Application
     private static string LogException(Exception exception)
     {
         // This writes through Serilog and also to a separate plain-text file, so the returned path
-        // shown to the user is always the direct file. Any I/O failure below propagates out of the
-        // exception handlers.
+        // shown to the user is the direct file. When that file cannot be written, the log folder is
+        // returned instead, so the I/O failure does not escape the exception handlers.
         Log.Error(exception, "Unhandled application exception");
 
         var logDirectory = GetLogDirectory();
-        Directory.CreateDirectory(logDirectory);
-        CleanupOldLogFiles(logDirectory);
-        var filePath = GetWritableUiErrorLogPath(logDirectory);
-        var builder = new StringBuilder()
-            .AppendLine(new string('=', 60))
-            .AppendLine($"Timestamp UTC: {DateTime.UtcNow:O}")
-            .AppendLine(exception.ToString());
-        File.AppendAllText(filePath, builder.ToString());
-        return filePath;
+        try
+        {
+            Directory.CreateDirectory(logDirectory);
+            CleanupOldLogFiles(logDirectory);
+            var filePath = GetWritableUiErrorLogPath(logDirectory);
+            var builder = new StringBuilder()
+                .AppendLine(new string('=', 60))
+                .AppendLine($"Timestamp UTC: {DateTime.UtcNow:O}")
+                .AppendLine(exception.ToString());
+            File.AppendAllText(filePath, builder.ToString());
+            return filePath;
+        }
+        catch (Exception writeException) when (writeException is IOException or UnauthorizedAccessException)
+        {
+            return logDirectory;
+        }
     }
 
     private static Serilog.Core.Logger CreateSerilogLogger()
