@@ -596,17 +596,18 @@ public sealed partial class InventoryDashboardViewModel : ObservableObject, IWor
 
     /// <summary>
     /// Reads a numeric attribute from free-form JSON. A number or a numeric string is accepted,
-    /// while null or blank JSON, a missing property, another value kind, or malformed JSON all
-    /// yield 0.
+    /// while null or blank JSON, JSON that is not an object, a missing property, another value
+    /// kind, or malformed JSON all yield 0.
     /// </summary>
     private static decimal TryReadDecimal(string? json, string propertyName)
     {
         try
         {
             // Null or blank input is parsed as an empty object, so it reaches the missing-property
-            // path rather than throwing.
+            // path rather than throwing. TryGetProperty throws on a root that is not an object.
             using var document = JsonDocument.Parse(string.IsNullOrWhiteSpace(json) ? "{}" : json);
-            if (!document.RootElement.TryGetProperty(propertyName, out var element))
+            if (document.RootElement.ValueKind != JsonValueKind.Object ||
+                !document.RootElement.TryGetProperty(propertyName, out var element))
                 return 0m;
 
             return element.ValueKind switch

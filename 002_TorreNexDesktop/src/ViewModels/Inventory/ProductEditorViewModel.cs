@@ -467,10 +467,11 @@ public sealed partial class ProductEditorViewModel : ObservableObject, IWorkspac
         {
             // JsonDocument owns pooled buffers that are released when it is disposed, so each
             // value is cloned to stay usable after this method returns. A blank or null input is
-            // parsed as an empty object.
+            // parsed as an empty object; EnumerateObject throws on any root that is not an object.
             using var document = JsonDocument.Parse(string.IsNullOrWhiteSpace(json) ? "{}" : json);
-            foreach (var property in document.RootElement.EnumerateObject())
-                dict[property.Name] = property.Value.Clone();
+            if (document.RootElement.ValueKind == JsonValueKind.Object)
+                foreach (var property in document.RootElement.EnumerateObject())
+                    dict[property.Name] = property.Value.Clone();
         }
         catch (JsonException)
         {

@@ -748,7 +748,8 @@ public sealed partial class B2bInvoiceViewModel : ObservableObject, IWorkspacePa
         try
         {
             using var doc = JsonDocument.Parse(string.IsNullOrWhiteSpace(json) ? "{}" : json);
-            if (!doc.RootElement.TryGetProperty(propertyName, out var value))
+            // TryGetProperty throws on a root that is not an object.
+            if (doc.RootElement.ValueKind != JsonValueKind.Object || !doc.RootElement.TryGetProperty(propertyName, out var value))
                 return 0;
             // The value may be stored as a JSON string or number. The string form is parsed with
             // the current culture. Anything else, or invalid JSON, gives 0.

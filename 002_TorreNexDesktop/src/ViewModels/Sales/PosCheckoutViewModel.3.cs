@@ -350,10 +350,10 @@ public sealed partial class PosCheckoutViewModel : ObservableObject, IWorkspaceP
     {
         try
         {
-            // Empty or whitespace JSON is treated as an empty object. A missing property,
-            // malformed JSON or an unparsable value all give 0.
+            // Empty or whitespace JSON is treated as an empty object. A root that is not an object,
+            // a missing property, malformed JSON or an unparsable value all give 0.
             using var document = JsonDocument.Parse(string.IsNullOrWhiteSpace(json) ? "{}" : json);
-            if (document.RootElement.TryGetProperty(propertyName, out var value))
+            if (document.RootElement.ValueKind == JsonValueKind.Object && document.RootElement.TryGetProperty(propertyName, out var value))
             {
                 return value.ValueKind switch
                 {
