@@ -486,15 +486,15 @@ public sealed partial class ProductEditorViewModel : ObservableObject, IWorkspac
         if (string.IsNullOrWhiteSpace(value))
             return null;
 
-        // The current culture is tried first, so "1,5" in a comma-decimal culture reads as 1.5.
-        // Invariant culture is the fallback, so "12.50" still parses there. Because
-        // NumberStyles.Number allows group separators, "1,5" under a period-decimal culture reads
-        // as 15.
-        if (decimal.TryParse(value, NumberStyles.Number, CultureInfo.CurrentCulture, out var current))
-            return current;
+        // Stored values are shown in invariant form, so invariant culture without group separators
+        // is tried first and "12.50" reads as 12.5 in every culture. The current culture is the
+        // fallback, so "1,5" in a comma-decimal culture reads as 1.5. Because NumberStyles.Number
+        // allows group separators there, "1,5" under a period-decimal culture reads as 15.
+        if (decimal.TryParse(value, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var invariant))
+            return invariant;
 
-        return decimal.TryParse(value, NumberStyles.Number, CultureInfo.InvariantCulture, out var invariant)
-            ? invariant
+        return decimal.TryParse(value, NumberStyles.Number, CultureInfo.CurrentCulture, out var current)
+            ? current
             : null;
     }
 }
