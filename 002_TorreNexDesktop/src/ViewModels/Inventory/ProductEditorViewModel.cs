@@ -197,7 +197,17 @@ public sealed partial class ProductEditorViewModel : ObservableObject, IWorkspac
             productPrice.PricePaisa = decimal.ToInt64(decimal.Round(price * 100m, 0, MidpointRounding.AwayFromZero));
         }
 
-        await _db.SaveChangesAsync();
+        try
+        {
+            await _db.SaveChangesAsync();
+        }
+        catch
+        {
+            // This page keeps its context, so rows a failed save left tracked would be sent again
+            // by the next save.
+            _db.ChangeTracker.Clear();
+            throw;
+        }
         // The cache is invalidated only after the save succeeds. If SaveChangesAsync throws, the
         // cache is left untouched.
         _productCatalog.Invalidate();
