@@ -215,9 +215,9 @@ public sealed partial class B2bInvoiceViewModel : ObservableObject, IWorkspacePa
         NewCustomerPhone = string.Empty;
         NewCustomerAddress = string.Empty;
         await LoadCustomersAsync();
-        // Customers is reloaded with the current search text, so the new customer may not appear
-        // in the list and the selection can end up null.
-        SelectedCustomer = Customers.FirstOrDefault(x => x.Id == customer.Id);
+        // Customers is reloaded with the current search text and a limit of 50, so the new
+        // customer may be missing from the list; SelectCustomerAsync inserts it then.
+        await SelectCustomerAsync(customer.Id, default);
     }
 
     [RelayCommand]
@@ -405,8 +405,9 @@ public sealed partial class B2bInvoiceViewModel : ObservableObject, IWorkspacePa
                 invoice.NetAmountPaisa,
                 invoice.Id,
                 invoice.InvoiceNo);
-            // The form is reset only on plain save. After save and preview the lines and customer
-            // stay on screen, and the product catalog is not invalidated on this path.
+            // Both paths invalidate the product catalog and reset the form, so a second save cannot
+            // post the same lines again. The preview is built from the lines before the reset.
+            _productCatalog.Invalidate();
             if (printAfterSave)
             {
                 var result = await _printPreviewService.ShowA4InvoicePreviewAsync(BuildInvoiceDocument(invoice.InvoiceNo));
@@ -414,10 +415,9 @@ public sealed partial class B2bInvoiceViewModel : ObservableObject, IWorkspacePa
             }
             else
             {
-                _productCatalog.Invalidate();
                 StatusMessage = _languageService.Translate("Invoice saved.");
-                Reset();
             }
+            Reset();
         }
         catch (Exception ex)
         {
