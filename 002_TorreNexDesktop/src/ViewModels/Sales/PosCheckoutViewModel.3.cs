@@ -25,7 +25,8 @@ public sealed partial class PosCheckoutViewModel : ObservableObject, IWorkspaceP
         // Loyalty points are worth one currency unit each. They are capped by the customer's
         // balance and by what is left after the manual discount. Example: subtotal 500, manual
         // discount 450, 80 points requested, customer holds 100, so the loyalty discount is 50.
-        LoyaltyDiscountAmount = Math.Min((decimal)redeemablePoints, Math.Max(0m, Subtotal - manualDiscount));
+        // What is left is truncated to whole units, so every unit of discount is backed by a point.
+        LoyaltyDiscountAmount = Math.Min((decimal)redeemablePoints, decimal.Truncate(Math.Max(0m, Subtotal - manualDiscount)));
         // The combined discount never exceeds the subtotal, so TotalDue below cannot go negative
         // from discounts alone.
         DiscountAmount = Math.Min(Subtotal, manualDiscount + LoyaltyDiscountAmount);
