@@ -739,13 +739,22 @@ public sealed partial class PosCheckoutViewModel : ObservableObject, IWorkspaceP
     /// batch picker and returns, and SelectBatch later re-enters with the chosen batch. If the
     /// product has no active batches it falls through and is added without a batch. The method is
     /// async void, so callers continue before the batch lookup finishes and exceptions are not
-    /// observed by them.
+    /// observed by them; a failed batch lookup is shown in ErrorMessage instead.
     /// </summary>
     private async void AddProductToCart(SalesProductViewModel product, decimal quantity, Guid? batchId = null, string? batchNo = null)
     {
         if (product.IsBatchTracked && batchId == null)
         {
-            var batches = await _productCatalog.GetActiveBatchesAsync(product.Id);
+            IReadOnlyList<ProductBatchDto> batches;
+            try
+            {
+                batches = await _productCatalog.GetActiveBatchesAsync(product.Id);
+            }
+            catch (Exception ex)
+            {
+                ErrorMessage = ex.Message;
+                return;
+            }
             if (batches.Count > 0)
             {
                 AvailableBatches.Clear();
