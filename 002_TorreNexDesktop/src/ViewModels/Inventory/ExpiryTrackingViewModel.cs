@@ -50,8 +50,13 @@ public sealed partial class ExpiryTrackingViewModel : ObservableObject, IWorkspa
         _languageService = languageService;
         _currentUserService = currentUserService;
         // An empty property name tells bindings that every property changed, so all translated
-        // text is read again.
-        _languageService.LanguageChanged += (_, _) => OnPropertyChanged(string.Empty);
+        // text is read again. Rows hold their severity already translated, so they are rebuilt.
+        _languageService.LanguageChanged += (_, _) =>
+        {
+            OnPropertyChanged(string.Empty);
+            for (var i = 0; i < Batches.Count; i++)
+                Batches[i] = Batches[i] with { Severity = _languageService.Translate(BuildSeverityKey(Batches[i].DaysToExpiry)) };
+        };
     }
 
     public string Title => _languageService.Translate("Expiry Watch");
