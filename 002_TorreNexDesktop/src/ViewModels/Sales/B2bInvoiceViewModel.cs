@@ -421,6 +421,8 @@ public sealed partial class B2bInvoiceViewModel : ObservableObject, IWorkspacePa
         }
         catch (Exception ex)
         {
+            // Rows a failed save left tracked would otherwise be posted again by the next save.
+            _db.ChangeTracker.Clear();
             ErrorMessage = ex.Message;
         }
         finally
