@@ -170,10 +170,9 @@ public sealed class UserSessionService : IUserSessionService
 
             if (File.Exists(LegacyPlainTextSessionPath))
             {
-                var username = File.ReadAllText(LegacyPlainTextSessionPath).Trim();
-                return string.IsNullOrWhiteSpace(username)
-                    ? null
-                    : new LocalSessionRecord(Guid.Empty, username, DateTime.UtcNow, Guid.NewGuid().ToString("N"));
+                // A plain-text username proves no sign-in, as anyone can write it; it is dropped and
+                // the user signs in with a password, which writes a protected session.
+                TryDeleteLegacySessionFile(LegacyPlainTextSessionPath);
             }
         }
         catch (Exception ex)
