@@ -324,7 +324,9 @@ public sealed partial class UserManagementViewModel : ObservableObject, IWorkspa
 
             // ExecuteDeleteAsync runs its DELETE against the database at once. It is not queued in
             // the change tracker with the inserts below, which are written only by
-            // SaveChangesAsync.
+            // SaveChangesAsync, so both run in one transaction: a failed save or a cancel rolls the
+            // delete back and the role keeps its old permissions.
+            await using var transaction = await db.Database.BeginTransactionAsync(cancellationToken);
             await db.RolePermissions.Where(x => x.RoleId == SelectedRoleToEdit.Id).ExecuteDeleteAsync(cancellationToken);
             // Only ticked permissions are stored, all as Allow. An unticked permission is
             // represented by having no row for the role.
@@ -338,6 +340,7 @@ public sealed partial class UserManagementViewModel : ObservableObject, IWorkspa
                 Outcome = "Success", MetadataJson = JsonSerializer.Serialize(new { role = SelectedRoleToEdit.Name, allowedCount = RolePermissions.Count(x => x.IsAllowed) })
             });
             await db.SaveChangesAsync(cancellationToken);
+            await transaction.CommitAsync(cancellationToken);
 
             StatusMessage = _languageService.Translate("Role permissions saved.");
             // The reload rebuilds the role list and reselects a role, which reloads its
