@@ -188,21 +188,29 @@ public sealed partial class ExpenseTrackerViewModel : ObservableObject, IWorkspa
                     Notes));
             
             // The journal is posted before the shift cash-out. If the cash-out throws, the journal
-            // entry stays posted and only the error is shown. No cash-out happens when no user id
-            // is available.
+            // entry stays posted, the error is shown beside the status and the inputs are still
+            // cleared, so saving again cannot post the same expense twice. No cash-out happens
+            // when no user id is available.
             if (_currentUserService.UserId is Guid userId)
             {
                 // This is a case-insensitive substring match. "Cash" matches, while "Bank/Card"
                 // and "Mobile Banking" do not.
                 if (SelectedPaymentMethod.Contains("cash", StringComparison.OrdinalIgnoreCase))
                 {
-                    await _shiftService.RecordCashOutAsync(userId, ToPaisa(amount.Value), $"Expense: {SelectedCategory} {Notes}".Trim());
+                    try
+                    {
+                        await _shiftService.RecordCashOutAsync(userId, ToPaisa(amount.Value), $"Expense: {SelectedCategory} {Notes}".Trim());
+                    }
+                    catch (Exception exception)
+                    {
+                        ErrorMessage = _languageService.Translate("The expense was posted, but the shift cash-out failed:") + " " + exception.Message;
+                    }
                 }
             }
 
             StatusMessage = "Expense recorded and journal posted.";
-            // The inputs are cleared only after both calls succeed, so a failed save keeps the
-            // entry for a retry.
+            // The inputs are cleared once the journal entry is posted, so only a failed posting
+            // keeps the entry for a retry.
             AmountText = "";
             Notes = "";
             await LoadRecentExpensesAsync();
