@@ -21,6 +21,7 @@ public sealed partial class CustomerAccountsViewModel : ObservableObject, IWorks
     private readonly ILanguageService _languageService;
     private readonly ICurrentUserService _currentUserService;
     private readonly IShiftManagementService _shiftService;
+    private int _statementLoad;
     public ObservableCollection<CustomerAccountSummaryDto> Customers { get; } = new();
     public ObservableCollection<CustomerTransactionDto> Transactions { get; } = new();
     /// <summary>
@@ -100,7 +101,14 @@ public sealed partial class CustomerAccountsViewModel : ObservableObject, IWorks
             return;
         }
 
-        await LoadCustomersAsync();
+        try
+        {
+            await LoadCustomersAsync();
+        }
+        catch (Exception ex)
+        {
+            ErrorMessage = ex.Message;
+        }
     }
 
     [RelayCommand]
@@ -566,6 +574,9 @@ public sealed partial class CustomerAccountsViewModel : ObservableObject, IWorks
 
     private async Task LoadStatementAsync()
     {
+        // Each load takes a new number. A load that a later one has overtaken drops its result, so
+        // two quick selections never mix their transactions in one statement.
+        var load = ++_statementLoad;
         // Cleared before the null check so that deselecting a customer empties the list.
         Transactions.Clear();
         if (SelectedCustomer is null)
@@ -577,6 +588,11 @@ public sealed partial class CustomerAccountsViewModel : ObservableObject, IWorks
         {
             IsBusy = true;
             var statement = await _customerAccountService.BuildStatementAsync(SelectedCustomer.Id, FromDate, ToDate);
+            if (load != _statementLoad)
+            {
+                return;
+            }
+
             foreach (var transaction in statement.Transactions)
             {
                 Transactions.Add(transaction);
