@@ -1058,10 +1058,10 @@ public sealed class LanguageService : ILanguageService
         }
 
         var normalized = NormalizeDigits(value);
-        // Only digits and '.' survive, so "১,২৫০.৫০" normalizes to "1250.50" and parses as
-        // 1250.50. Group separators, the currency sign and all other characters are discarded
-        // before parsing. Two dots, as in "1.2.3", fail to parse and give null.
-        var cleaned = new string(normalized.Where(c => char.IsDigit(c) || c == '.').ToArray());
+        // Only digits, '.' and '-' survive, so "১,২৫০.৫০" normalizes to "1250.50" and parses as
+        // 1250.50, and "-5" stays -5. Group separators, the currency sign and all other characters
+        // are discarded before parsing. Two dots, as in "1.2.3", fail to parse and give null.
+        var cleaned = new string(normalized.Where(c => char.IsDigit(c) || c == '.' || c == '-').ToArray());
         // The invariant culture is used so '.' is always the decimal point, whatever the machine's
         // regional settings.
         return decimal.TryParse(cleaned, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var parsed)
@@ -1070,7 +1070,8 @@ public sealed class LanguageService : ILanguageService
     }
 
     /// <summary>
-    /// Returns null for blank input, for input with no digits, and for values too large for a long.
+    /// Returns null for blank input, for input with no digits, for a fraction, and for values too
+    /// large for a long.
     /// </summary>
     public long? ParseLong(string value)
     {
@@ -1080,10 +1081,10 @@ public sealed class LanguageService : ILanguageService
         }
 
         var normalized = NormalizeDigits(value);
-        // Every non-digit is dropped, including '.'. For example, "১২.৫" becomes "125" and parses
-        // as 125.
-        var cleaned = new string(normalized.Where(char.IsDigit).ToArray());
-        return long.TryParse(cleaned, out var parsed) ? parsed : null;
+        // Only digits, '.' and '-' survive, so "১,২৫০" parses as 1250 and "-5" as -5, while a
+        // fraction such as "১২.৫" is no whole number and gives null.
+        var cleaned = new string(normalized.Where(c => char.IsDigit(c) || c == '.' || c == '-').ToArray());
+        return long.TryParse(cleaned, System.Globalization.NumberStyles.AllowLeadingSign, System.Globalization.CultureInfo.InvariantCulture, out var parsed) ? parsed : null;
     }
 
     /// <summary>
