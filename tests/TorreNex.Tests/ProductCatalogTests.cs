@@ -1,3 +1,5 @@
+using Microsoft.EntityFrameworkCore;
+using TorreNex.Application.Inventory;
 using TorreNex.Application.Sync;
 using TorreNex.Domain.Inventory;
 using Xunit;
@@ -12,6 +14,15 @@ public sealed class ProductCatalogTests
     {
         await using var app = await TestApp.StartAsync();
         await SeedPharmacyAsync(app);
+        // Attributes that are valid JSON but no object read as none, in the catalogue and in stock
+        // intelligence alike.
+        await using (var db = app.CreateDb())
+        {
+            (await db.Products.SingleAsync(x => x.Sku == SergelSku)).DynamicAttributesJson = "[1, 2]";
+            await db.SaveChangesAsync();
+        }
+
+        Assert.Equal(3, (await app.Get<IInventoryIntelligenceService>().BuildSnapshotAsync()).TotalActiveProducts);
         var catalog = app.Get<IProductCatalogService>();
 
         Assert.Equal(SergelSku, Assert.Single(await catalog.SearchProductsAsync("SERGEL-20")).Sku);

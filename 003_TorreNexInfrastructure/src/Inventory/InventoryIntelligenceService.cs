@@ -412,7 +412,8 @@ public sealed class InventoryIntelligenceService(
 
         private static decimal TryReadDecimal(JsonElement root, string propertyName)
         {
-            if (!root.TryGetProperty(propertyName, out var property))
+            // TryGetProperty throws on a root that is not an object, such as an array.
+            if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty(propertyName, out var property))
             {
                 return 0;
             }

@@ -400,7 +400,8 @@ public sealed class CachedProductCatalogService : IProductCatalogService
             // also gives 0, as does a non-numeric value. A string is read with invariant culture,
             // so "12.50" parses but "12,50" does not.
             using var document = System.Text.Json.JsonDocument.Parse(string.IsNullOrWhiteSpace(json) ? "{}" : json);
-            if (!document.RootElement.TryGetProperty(propertyName, out var element))
+            // TryGetProperty throws on a root that is not an object, such as an array.
+            if (document.RootElement.ValueKind != JsonValueKind.Object || !document.RootElement.TryGetProperty(propertyName, out var element))
                 return 0m;
 
             return element.ValueKind switch
@@ -421,7 +422,7 @@ public sealed class CachedProductCatalogService : IProductCatalogService
         try
         {
             using var document = System.Text.Json.JsonDocument.Parse(string.IsNullOrWhiteSpace(json) ? "{}" : json);
-            if (!document.RootElement.TryGetProperty(propertyName, out var element))
+            if (document.RootElement.ValueKind != JsonValueKind.Object || !document.RootElement.TryGetProperty(propertyName, out var element))
                 return false;
 
             // Accepts JSON booleans and the strings "true" or "false" in any case; anything else,
