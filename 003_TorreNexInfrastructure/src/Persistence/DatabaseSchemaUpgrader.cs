@@ -33,6 +33,10 @@ public static class DatabaseSchemaUpgrader
             // 4. Cashbox Shift Table (Essential for POS)
             await EnsureCashboxShiftTableAsync(db, cancellationToken);
 
+            // 5. Stock ledger reference number column
+            if (await TableExistsAsync(db, "StockLedgerEntries", cancellationToken))
+                await EnsureColumnAsync(db, "StockLedgerEntries", "ReferenceNo", "TEXT NULL", cancellationToken);
+
             Log.Information("Database schema upgrades completed successfully.");
         }
         catch (Exception ex)

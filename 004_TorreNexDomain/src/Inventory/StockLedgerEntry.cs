@@ -28,4 +28,6 @@ public class StockLedgerEntry : AuditableEntity
     public string? SourceDocumentType { get; set; }
 
     public Guid? SourceDocumentId { get; set; }
+
+    public string? ReferenceNo { get; set; }
 }

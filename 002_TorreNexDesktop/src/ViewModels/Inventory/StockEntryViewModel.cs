@@ -314,7 +314,8 @@ public sealed partial class StockEntryViewModel : ObservableObject, IWorkspacePa
                     UnitCostPaisa = ToPaisa(unitCost),
                     MovementType = SelectedMovementType,
                     SourceDocumentType = string.IsNullOrWhiteSpace(ReferenceNo) ? "ManualStockEntry" : "ManualStockEntryReference",
-                    SourceDocumentId = null
+                    SourceDocumentId = null,
+                    ReferenceNo = string.IsNullOrWhiteSpace(ReferenceNo) ? null : ReferenceNo.Trim()
                 });
 
                 await _db.SaveChangesAsync();
