@@ -298,9 +298,14 @@ public sealed partial class StockEntryViewModel : ObservableObject, IWorkspacePa
                 if (IsExpiryDateTrackingEnabled && !string.IsNullOrWhiteSpace(BatchNo))
                     batch = await GetOrCreateBatchAsync(SelectedProduct!.Id);
 
+                // A Negative Adjustment takes out a unit already on record, so it books against
+                // that product's existing serial; every other type brings in a new serial.
                 ProductSerial? serial = null;
                 if (IsSerialWarrantyTrackingEnabled && !string.IsNullOrWhiteSpace(SerialNumber))
-                    serial = await CreateSerialAsync(SelectedProduct!.Id, batch?.Id);
+                    serial = SelectedMovementType == "Negative Adjustment"
+                        ? await _db.ProductSerials.FirstOrDefaultAsync(x => x.ProductId == SelectedProduct!.Id && x.SerialNumber == SerialNumber.Trim())
+                            ?? throw new InvalidOperationException(_languageService.Translate("This serial number is not on record for this product."))
+                        : await CreateSerialAsync(SelectedProduct!.Id, batch?.Id);
 
                 _db.StockLedgerEntries.Add(new StockLedgerEntry
                 {
