@@ -97,9 +97,8 @@ public sealed partial class GodownManagementViewModel : ObservableObject, IWorks
         // re-query.
         AddRackCommand.NotifyCanExecuteChanged();
         DeactivateGodownCommand.NotifyCanExecuteChanged();
-        // Fire-and-forget, so any exception from the rack load is not observed here. Selection can
-        // change while a previous load is still running, and overlapping loads each clear and
-        // refill RackLocations.
+        // Not awaited. LoadRacksAsync catches its own exceptions and copes with a load that is
+        // still running from the previous selection.
         _ = LoadRacksAsync();
     }
 
@@ -282,19 +281,35 @@ public sealed partial class GodownManagementViewModel : ObservableObject, IWorks
         }
     }
 
+    /// <summary>
+    /// Catches its own exceptions into StatusMessage, so none escape from the discard in
+    /// OnSelectedGodownChanged. Loads overlap (a first refresh starts two), so each clears the list
+    /// just before it fills it, and one that ends after the selection moved on adds nothing.
+    /// </summary>
     private async Task LoadRacksAsync(CancellationToken cancellationToken = default)
     {
         RackLocations.Clear();
         if (SelectedGodown is null) return;
-        await using var db = await _dbFactory.CreateDbContextAsync(cancellationToken);
-        foreach (var row in await db.RackLocations
-            .AsNoTracking()
-            .Where(x => x.GodownId == SelectedGodown.Id)
-            .OrderBy(x => x.Code)
-            .Select(x => new RackLocationRowViewModel(x.Id, x.Code))
-            .ToListAsync(cancellationToken))
+        var godownId = SelectedGodown.Id;
+        try
         {
-            RackLocations.Add(row);
+            await using var db = await _dbFactory.CreateDbContextAsync(cancellationToken);
+            var racks = await db.RackLocations
+                .AsNoTracking()
+                .Where(x => x.GodownId == godownId)
+                .OrderBy(x => x.Code)
+                .Select(x => new RackLocationRowViewModel(x.Id, x.Code))
+                .ToListAsync(cancellationToken);
+            if (SelectedGodown?.Id != godownId) return;
+            RackLocations.Clear();
+            foreach (var row in racks)
+            {
+                RackLocations.Add(row);
+            }
+        }
+        catch (Exception ex)
+        {
+            StatusMessage = ex.Message;
         }
     }
 
