@@ -172,6 +172,7 @@ public sealed partial class StockEntryViewModel : ObservableObject, IWorkspacePa
     [RelayCommand]
     private async Task QuickAddProductAsync(CancellationToken cancellationToken)
     {
+        ErrorMessage = "";
         if (!_currentUserService.HasPermission("inventory.edit"))
         {
             ErrorMessage = _languageService.Translate("You do not have permission to edit inventory items.");
