@@ -24,6 +24,7 @@ public sealed partial class StockEntryViewModel : ObservableObject, IWorkspacePa
     private readonly IProductCatalogService _productCatalog;
     private readonly ILanguageService _languageService;
     private readonly ICurrentUserService _currentUserService;
+    private readonly SemaphoreSlim _rackLoadGate = new(1, 1);
 
     [ObservableProperty] private string _subtitle = "";
 
@@ -136,8 +137,8 @@ public sealed partial class StockEntryViewModel : ObservableObject, IWorkspacePa
     partial void OnSelectedProductChanged(ProductLookupItemViewModel? value) => ApplyProductTrackingDefaults(value);
 
     /// <summary>
-    /// The rack reload is fired and not awaited, so Racks can be briefly stale or empty after the
-    /// godown changes. Any exception in it is not observed.
+    /// The rack reload is fired and not awaited, so Racks can be briefly empty after the godown
+    /// changes. It catches its own exceptions into ErrorMessage.
     /// </summary>
     partial void OnSelectedGodownChanged(LookupItemViewModel? value) => _ = LoadRacksForSelectedGodownAsync();
 
@@ -471,18 +472,35 @@ public sealed partial class StockEntryViewModel : ObservableObject, IWorkspacePa
             return;
         }
 
-        var racks = await _db.RackLocations.AsNoTracking()
-            .Where(x => x.GodownId == godownId)
-            .OrderBy(x => x.Code)
-            .Select(x => new RackLookupItemViewModel(x.Id, x.GodownId, x.Code))
-            .ToListAsync(cancellationToken);
+        // Loads share the one context, so they run one at a time; one that ends after the godown
+        // changed leaves the list to the load for the newer godown.
+        await _rackLoadGate.WaitAsync(cancellationToken);
+        try
+        {
+            var racks = await _db.RackLocations.AsNoTracking()
+                .Where(x => x.GodownId == godownId)
+                .OrderBy(x => x.Code)
+                .Select(x => new RackLookupItemViewModel(x.Id, x.GodownId, x.Code))
+                .ToListAsync(cancellationToken);
+            if (SelectedGodown?.Id != godownId)
+                return;
 
-        foreach (var rack in racks)
-            Racks.Add(rack);
+            Racks.Clear();
+            foreach (var rack in racks)
+                Racks.Add(rack);
 
-        // The first rack is always selected. This also overwrites any rack picked before the
-        // reload.
-        SelectedRack = Racks.FirstOrDefault();
+            // The first rack is always selected. This also overwrites any rack picked before the
+            // reload.
+            SelectedRack = Racks.FirstOrDefault();
+        }
+        catch (Exception ex)
+        {
+            ErrorMessage = ex.Message;
+        }
+        finally
+        {
+            _rackLoadGate.Release();
+        }
     }
 
     private string? Validate()
