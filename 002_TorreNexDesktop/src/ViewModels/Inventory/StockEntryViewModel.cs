@@ -657,7 +657,8 @@ public sealed partial class StockEntryViewModel : ObservableObject, IWorkspacePa
         try
         {
             using var doc = JsonDocument.Parse(SelectedProduct.DynamicAttributesJson);
-            return doc.RootElement.TryGetProperty(propertyName, out var value)
+            return doc.RootElement.ValueKind == JsonValueKind.Object
+                && doc.RootElement.TryGetProperty(propertyName, out var value)
                 && value.ValueKind == JsonValueKind.True;
         }
         catch (JsonException)
@@ -672,7 +673,8 @@ public sealed partial class StockEntryViewModel : ObservableObject, IWorkspacePa
         try
         {
             using var doc = JsonDocument.Parse(SelectedProduct.DynamicAttributesJson);
-            return doc.RootElement.TryGetProperty(propertyName, out var value)
+            return doc.RootElement.ValueKind == JsonValueKind.Object
+                && doc.RootElement.TryGetProperty(propertyName, out var value)
                 && value.ValueKind == JsonValueKind.String
                 ? value.GetString()
                 : null;
@@ -689,7 +691,8 @@ public sealed partial class StockEntryViewModel : ObservableObject, IWorkspacePa
         try
         {
             using var doc = JsonDocument.Parse(SelectedProduct.DynamicAttributesJson);
-            if (!doc.RootElement.TryGetProperty(propertyName, out var value))
+            // TryGetProperty throws on a root that is not an object, such as an array.
+            if (doc.RootElement.ValueKind != JsonValueKind.Object || !doc.RootElement.TryGetProperty(propertyName, out var value))
                 return null;
 
             return value.ValueKind switch
