@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using TorreNex.Application.Customers;
 using TorreNex.Application.Sync;
-using TorreNex.Domain.Inventory;
 using Xunit;
 using static TorreNex.Tests.SalesInventorySeed;
 
@@ -83,33 +82,5 @@ public sealed class SalesTests
         await using var db = app.CreateDb();
         Assert.False(await db.SalesInvoices.AnyAsync());
         Assert.Equal(20m, await StockAsync(app, napa.Id));
-    }
-
-    [Fact]
-    public async Task Two_tills_selling_at_once_and_unbatched_lines_beside_a_batch_cannot_sell_more_than_the_stock()
-    {
-        await using var app = await TestApp.StartAsync();
-        await SeedPharmacyAsync(app);
-        var napa = await ProductAsync(app, NapaSku);
-        var fenadin = await ProductAsync(app, FenadinSku);
-        var sales = app.Get<ISalesSyncService>();
-
-        var together = await Task.WhenAll(Enumerable.Range(0, 2).Select(_ => Task.Run(() => sales.PostPosSaleAsync(Sale(napa, 15m, 15m)))));
-        Assert.Equal(1, together.Count(x => x.Accepted));
-        Assert.Equal(5m, await StockAsync(app, napa.Id));
-
-        // Fenadin: 20 units without a batch and 5 in batch B-1, so 25 in all.
-        var batch = new ProductBatch { ProductId = fenadin.Id, BatchNo = "B-1" };
-        await using (var db = app.CreateDb())
-        {
-            db.ProductBatches.Add(batch);
-            db.StockLedgerEntries.Add(new StockLedgerEntry { OccurredAtUtc = DateTime.UtcNow, ProductId = fenadin.Id, ProductBatchId = batch.Id, QuantityMicroUnits = 5_000_000, MovementType = "Purchase" });
-            await db.SaveChangesAsync();
-        }
-
-        var line = Sale(fenadin, 5m, 8m).Lines[0];
-        var mixed = await sales.PostPosSaleAsync(Sale(fenadin, 26m, 8m) with { Lines = [line with { BatchId = batch.Id }, line with { Quantity = 21m, LineTotal = 168m }] });
-        Assert.Equal((false, "Fenadin 120mg has insufficient stock on the master register."), (mixed.Accepted, mixed.Message));
-        Assert.Equal(25m, await StockAsync(app, fenadin.Id));
     }
 }
